@@ -1,0 +1,23 @@
+using System;
+using System.Linq;
+
+namespace Dalsalix.Zalvalor.PlatformDataService.Queries
+{
+    public class GetAverageAgeQueryResult
+    {
+        public int StatusCode =>
+            (ErrorMessages != null && ErrorMessages.Any())
+                ? 1
+                : 0;
+
+        public string[] ErrorMessages { get; set; }
+
+        public int TotalRecordCount => Results.Count();
+        public AverageAge[] Results { get; set; }
+    }
+
+    public class AverageAge
+    {
+        public decimal Average { get; set; }
+    }
+}

@@ -1,0 +1,63 @@
+using System.Collections.Generic;
+using System.Linq;
+using Dalsalix.Zalvalor.PlatformDataService.DataStructures;
+
+namespace Dalsalix.Zalvalor.PlatformDataService.Queries
+{
+    public class GetConnectionsBySqlFilterQuery
+    {
+        public GetConnectionsBySqlFilterQuery()
+        {
+            SortOrder = DataStructures.SortOrder.Ascending;
+            OrderBy = "_id";
+            PageLimit = 10;
+            PageNumber = 0;
+            OnlyCount = false;
+            Skip = 0;
+        }
+
+        public string Text { get; set; }
+
+        public bool ExpandChild { get; set; }
+        public bool ExpandParent { get; set; }
+        public string[] ChildEntityFields { get; set; }
+        public string[] ParentEntityFields { get; set; }
+
+        public DataFilter[] RowLevelSecurityDataFilters { get; set; }
+
+        public void AddRowLevelSecurityParameters(string userId, string[] roles)
+        {
+            RowLevelSecurityDataFilters = AddRowLevelSecurityDataFilter(userId, roles.Distinct().ToArray())
+                .AsEnumerable()?.ToArray();
+        }
+
+        private DataFilter[] AddRowLevelSecurityDataFilter(string userId, string[] roles)
+        {
+            var dataFilters = new List<DataFilter>()
+            {
+                new DataFilter
+                {
+                    PropertyName = "IdsAllowedToRead",
+                    Value = userId
+                }
+            };
+
+            dataFilters.AddRange(roles.Select(role => new DataFilter
+            {
+                PropertyName = "RolesAllowedToRead",
+                Value = role
+            }));
+
+            return dataFilters.ToArray();
+        }
+
+        public string EntityName { get; set; }
+        public string OrderBy { get; set; }
+        public int? PageLimit { get; set; }
+        public int? PageNumber { get; set; }
+        public SortOrder? SortOrder { get; set; }
+        public int? Skip { get; set; }
+        public bool OnlyCount { get; set; }
+        public bool IncludeConnection { get; set; }
+    }
+}

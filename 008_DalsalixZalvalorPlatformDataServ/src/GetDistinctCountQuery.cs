@@ -1,0 +1,11 @@
+namespace Dalsalix.Zalvalor.PlatformDataService.Queries
+{
+    public class GetDistinctCountQuery
+    {
+        public string EntityName { get; set; }
+        public string GroupByFieldName { get; set; }
+        public int PageLimit { get; set; }
+        public int PageNumber { get; set; }
+        public string FilterQuery { get; set; }
+    }
+}
