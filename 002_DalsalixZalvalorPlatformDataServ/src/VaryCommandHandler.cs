@@ -98,7 +98,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 return response;
             }
             var oldValue = entityItem.GetType().GetProperty(property.Name).GetValue(entityItem);
-            if (command.Operation == OperationType.Increment && !CanbeIncreased(Convert.ToInt32(oldValue),Convert.ToInt32(command.Value)))
+            if (command.Operation == OperationType.Increase && !CanbeIncreased(Convert.ToInt32(oldValue),Convert.ToInt32(command.Value)))
             {
                 response.Errors = new ValidationResult((new[]
                 {
@@ -106,7 +106,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 }));
                 return response;
             }
-            if (command.Operation == OperationType.Decrement && !CanbeDecreased(Convert.ToInt32(oldValue), Convert.ToInt32(command.Value)))
+            if (command.Operation == OperationType.Decrease && !CanbeDecreased(Convert.ToInt32(oldValue), Convert.ToInt32(command.Value)))
             {
                 response.Errors = new ValidationResult((new[]
                 {

@@ -158,10 +158,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             FilterDefinition<BsonDocument> filter = Builders<BsonDocument>.Filter.Eq("_id", itemId) &
                 FilterBuilder.IsMarkedToDeleteFilter;
 
-            // The sign comes only from the operation, never from the caller's value: Subtract with
+            // The sign comes only from the operation, never from the caller's value: Decrease with
             // 5 or -5 both increment by -5, any other operation with -5 increments by 5. value
             // must not be null or .Value throws.
-            if (operation == OperationType.Subtract)
+            if (operation == OperationType.Decrease)
             {
                 // Math.Abs throws OverflowException for int.MinValue.
                 value = -1 * Math.Abs(value.Value);
@@ -235,8 +235,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             return entityCollection.Find(filter).ToList();
         }
 
-        public Task UpsertAsync(string entityName, List<object> documents)
+        public Task UpsertAsync(string entityName, IEnumerable<object> entities)
         {
+            var documents = entities.ToList();
             IMongoCollection<BsonDocument> collection = mongodbDataContextProvider.GetTenantDataContext().GetCollection(entityName);
             // One write model per document; BulkWriteAsync is ordered by default, so a failure
             // stops the remaining writes.
@@ -253,6 +254,13 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             }
 
             return collection.BulkWriteAsync(models);
+        }
+
+        public List<object> GetAllEntitiesByIds(Type entityType, IEnumerable<string> entityItemIds)
+        {
+            FilterDefinition<BsonDocument> filter = Builders<BsonDocument>.Filter.In("_id", entityItemIds);
+            return mongodbDataContextProvider.GetTenantDataContext().GetCollection(entityType.Name).Find(filter)
+                .ToEnumerable().Select(document => BsonSerializer.Deserialize(document, entityType)).ToList();
         }
 
         public Task UpdateWithFilter(string entityName, FilterDefinition<BsonDocument> filter, Dictionary<string, object> updates)
@@ -504,7 +512,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             // across calls.
             var sortingBsonDocument = parsedSQLQuery.SortBy.Any() ?
                 new BsonDocument(parsedSQLQuery.SortBy.Select(sortBy =>
-                new KeyValuePair<string, object>(sortBy.PropName, ((sortBy.SortOrder == SortOrder.Asc) ? 1 : -1)))) :
+                new KeyValuePair<string, object>(sortBy.PropName, ((sortBy.SortOrder == SortOrder.Ascending) ? 1 : -1)))) :
                 new BsonDocument("_id", 1);
 
             // _id is excluded and then returned under the name ItemId; any requested ItemId field

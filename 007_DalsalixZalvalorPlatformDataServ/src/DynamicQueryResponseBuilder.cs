@@ -1,6 +1,7 @@
 using System.Linq;
 using MongoDB.Bson;
 using MongoDB.Bson.IO;
+using JsonConvert = Newtonsoft.Json.JsonConvert;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

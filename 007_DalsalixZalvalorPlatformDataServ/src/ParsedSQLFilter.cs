@@ -18,11 +18,11 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
     public class ComplexValue
     {
         /// <summary>
-        /// Values start as WhereAnd unless the parser sets another FilterType.
+        /// Values start as Simple, a plain value, unless the parser sets another FilterType.
         /// </summary>
         public ComplexValue()
         {
-            FilterType = FilterType.WhereAnd;
+            FilterType = FilterType.Simple;
         }
 
         public string Value { get; set; }

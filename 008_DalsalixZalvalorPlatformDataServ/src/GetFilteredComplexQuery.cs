@@ -115,7 +115,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Queries
                     stringBuilder.Append(",");
                 }
 
-                if (value3.FilterType == FilterType.Value)
+                if (value3.FilterType == FilterType.Simple)
                 {
                     stringBuilder.Append(string.IsNullOrWhiteSpace(value3.Value) ? string.Empty : value3.Value);
                 }

@@ -1,7 +1,6 @@
 using Dalsalix.Zalvalor.Infrastructure;
 using Dalsalix.Zalvalor.PlatformDataService.Infrastructure;
 using Dalsalix.Zalvalor.PlatformDataService.Queries;
-using Dalsalix.Zalvalor.SF.PlatformUtilityServices.Framework;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -138,7 +137,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
                 // can differ from query.EntityName.
                 if (!FilterBuilder.TrySQLParsedFilterBuild(
                     this.primaryEntityCache.GetPrimaryEntityType(parsedSqlQuery.EntityName),
-                    parsedSqlQuery, ref parseError, out filter))
+                    parsedSqlQuery, out parseError, out filter))
                 {
                     return new StringResult(new ValidationResult(new[] {
                         new ValidationFailure("Query Persing Error", parseError)}));

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Dalsalix.Zalvalor.Entities.PrimaryStorage.SSO;
 using Dalsalix.Zalvalor.Infrastructure;
 using Dalsalix.Zalvalor.PlatformDataService.Infrastructure;
 using Dalsalix.Zalvalor.PlatformDataService.Queries;
-using Dalsalix.Zalvalor.SF.PlatformUtilityServices.Framework;
 
 namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
 {

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Dalsalix.Zalvalor.Entities.PrimaryStorage.SSO.Logs;
 using Dalsalix.Zalvalor.Infrastructure;
 using Dalsalix.Zalvalor.PlatformDataService.Infrastructure;
 using Dalsalix.Zalvalor.PlatformDataService.Queries;
-using Dalsalix.Zalvalor.SF.PlatformUtilityServices.Framework;
 using System.Linq;
 
 namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Dalsalix.Zalvalor.Infrastructure;
 using Dalsalix.Zalvalor.PlatformDataService.Infrastructure;
 using Dalsalix.Zalvalor.PlatformDataService.Queries;
-using Dalsalix.Zalvalor.SF.PlatformUtilityServices.Framework;
 using Dalsalix.Zalvalor.GraphQL.Entity;
 
 namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
@@ -47,7 +46,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
 
             // Parse errors from the parser are not checked here. Any failure surfaces only through
             // the filter build.
-            if (!FilterBuilder.TrySQLParsedFilterBuild(typeof(Connection), parsedSqlQuery, ref parseError, out var filter))
+            if (!FilterBuilder.TrySQLParsedFilterBuild(typeof(Connection), parsedSqlQuery, out parseError, out var filter))
                 return new StringResult(new { Item1 = 1, Item2 = new[] { parseError } });
 
             return new StringResult(await this.dataQueryRepositry.GetConnectionsBySqlFilter(query, parsedSqlQuery, filter,

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Dalsalix.Zalvalor.Infrastructure;
 using Dalsalix.Zalvalor.PlatformDataService.Infrastructure;
 using Dalsalix.Zalvalor.PlatformDataService.Queries;
-using Dalsalix.Zalvalor.SF.PlatformUtilityServices.Framework;
 
 namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
 {

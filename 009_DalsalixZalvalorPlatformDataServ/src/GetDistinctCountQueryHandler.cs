@@ -57,7 +57,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
             aggregatePipeline.SetAggregateParameters(query.GroupByFieldName);
 
             // Stays null until one of the branches below assigns it; the parsed-query branch fills
-            // it through the ref argument.
+            // it through the out argument.
             FilterDefinition<MongoDB.Bson.BsonDocument> filters = null;
 
             var securityContext = this.securityContextProvider.GetSecurityContext();
@@ -78,7 +78,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
 
                 // The entity type comes from the entity named inside the parsed query, not from
                 // query.EntityName.
-                if (!FilterBuilder.TrySQLParsedFilterBuild(primaryEntityCache.GetPrimaryEntityType(parsedSqlQuery.EntityName), parsedSqlQuery, ref parseQueryErrorMessage, ref filters))
+                if (!FilterBuilder.TrySQLParsedFilterBuild(primaryEntityCache.GetPrimaryEntityType(parsedSqlQuery.EntityName), parsedSqlQuery, out parseQueryErrorMessage, out filters))
                 {
                     return new StringResult(new ValidationResult(new ValidationFailure[1] { new ValidationFailure("Query Persing Error", parseQueryErrorMessage) }));
                 }

@@ -87,7 +87,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
                 var parseErrorMessage = string.Empty;
 
                 // The entity type is looked up from the entity named in the parsed query.
-                if (!FilterBuilder.TrySQLParsedFilterBuild(primaryEntityCache.GetPrimaryEntityType(sqlQuery.EntityName), sqlQuery, ref parseErrorMessage, ref filters))
+                if (!FilterBuilder.TrySQLParsedFilterBuild(primaryEntityCache.GetPrimaryEntityType(sqlQuery.EntityName), sqlQuery, out parseErrorMessage, out filters))
                 {
                     return new StringResult(new ValidationResult(new ValidationFailure[] { new ValidationFailure("Query Persing Error", parseErrorMessage) }));
                 }

@@ -51,7 +51,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
 
             // On a filter build error, only ErrorMessages is set on the result and the repository
             // is not called.
-            if (!FilterBuilder.TryBuildFilter(query.DataFilters, primaryEntityDefination.DataItems, ref errorMessage, ref filters))
+            if (!FilterBuilder.TryBuildFilter(query.DataFilters, primaryEntityDefination.DataItems, out errorMessage, out filters))
                 return new GetConnectionsQueryResult<T> { ErrorMessages = new [] {errorMessage}};
             
             var result = await this.queryRepository.GetConnections<T>(primaryEntityDefination, query,  query.RowLevelSecurityDataFilters, filters);

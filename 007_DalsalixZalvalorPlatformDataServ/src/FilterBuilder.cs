@@ -1,0 +1,378 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using Dalsalix.Zalvalor.PlatformDataService.DataStructures;
+
+namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
+{
+    /// <summary>
+    /// Turns parsed queries and data filters into MongoDB filters over stored documents. Every value
+    /// goes in as a typed BsonValue, converted to the type of the property it is compared with.
+    /// </summary>
+    public static class FilterBuilder
+    {
+        public static readonly FilterDefinition<BsonDocument> IsMarkedToDeleteFilter =
+            Builders<BsonDocument>.Filter.In("IsMarkedToDelete", new BsonValue[] { false, BsonNull.Value });
+
+        private static FilterDefinitionBuilder<BsonDocument> Filter => Builders<BsonDocument>.Filter;
+
+        /// <summary>
+        /// Each data filter is an equality on one of the data items, all of them AND-ed.
+        /// </summary>
+        public static bool TryBuildFilter(DataFilter[] filters, PrimaryDataItemDefination[] dataItems, out string error, out FilterDefinition<BsonDocument> filter)
+        {
+            error = string.Empty;
+            filter = Filter.Empty;
+            var conditions = new List<FilterDefinition<BsonDocument>>();
+            foreach (var dataFilter in filters ?? new DataFilter[0])
+            {
+                var dataItem = dataItems.FirstOrDefault(di => di.DataItemName == dataFilter.PropertyName);
+                if (dataItem == null)
+                {
+                    error = $"Property {dataFilter.PropertyName} is not defined";
+                    return false;
+                }
+
+                var type = Type.GetType($"System.{dataItem.DataType}") ?? typeof(string);
+                if (!TryConvert(dataFilter.PropertyName, dataFilter.Value, type, out var value, out error))
+                {
+                    return false;
+                }
+
+                conditions.Add(Filter.Eq(FieldName(dataFilter.PropertyName), value));
+            }
+
+            if (conditions.Any())
+            {
+                filter = Filter.And(conditions);
+            }
+
+            return true;
+        }
+
+        public static bool TrySQLParsedFilterBuild(Type type, ParsedSQLQuery query, out string error, out FilterDefinition<BsonDocument> filter)
+        {
+            filter = Filter.Empty;
+            if (query.ParseErrors.Any())
+            {
+                error = query.ParseErrors.First();
+                return false;
+            }
+
+            if (type == null)
+            {
+                error = $"Entity {query.EntityName} is not registered";
+                return false;
+            }
+
+            return TryBuild(query, property => (property == "_id" ? type.GetProperty("ItemId") : type.GetProperty(property))?.PropertyType, out error, out filter);
+        }
+
+        /// <summary>
+        /// A view document holds &lt;Entity&gt;_&lt;Property&gt; typed by that entity's property,
+        /// &lt;Entity&gt;_Id, and DenormalizedViewBase's own properties.
+        /// </summary>
+        public static bool TrySQLParsedFilterBuildForDenormalizedView(DenormalizedViewConfig denormalizedViewConfig, IPrimaryEntityCache primaryEntityCache, ParsedSQLQuery query, out string error, out FilterDefinition<BsonDocument> filter)
+        {
+            filter = Filter.Empty;
+            if (query.ParseErrors.Any())
+            {
+                error = query.ParseErrors.First();
+                return false;
+            }
+
+            Type ViewPropertyType(string property)
+            {
+                var viewProperty = typeof(DenormalizedViewBase).GetProperty(property == "_id" ? "ItemId" : property);
+                if (viewProperty != null)
+                {
+                    return viewProperty.PropertyType;
+                }
+
+                var viewEntity = denormalizedViewConfig.DenormalizedViewEntities.FirstOrDefault(e => property.StartsWith(e.EntityName + "_"));
+                if (viewEntity == null)
+                {
+                    return null;
+                }
+
+                var entityProperty = property.Substring(viewEntity.EntityName.Length + 1);
+                return entityProperty == "Id" ? typeof(string) : primaryEntityCache.GetPrimaryEntityType(viewEntity.EntityName)?.GetProperty(entityProperty)?.PropertyType;
+            }
+
+            return TryBuild(query, ViewPropertyType, out error, out filter);
+        }
+
+        private static bool TryBuild(ParsedSQLQuery query, Func<string, Type> propertyType, out string error, out FilterDefinition<BsonDocument> filter)
+        {
+            error = string.Empty;
+            filter = Filter.Empty;
+            var conditions = new List<FilterDefinition<BsonDocument>>();
+            foreach (var parsedFilter in query.DataFilters)
+            {
+                var type = propertyType(parsedFilter.PropertyName);
+                if (type == null)
+                {
+                    error = $"Property {parsedFilter.PropertyName} is not defined in {query.EntityName}";
+                    return false;
+                }
+
+                if (!TryBuildCondition(parsedFilter, type, out var condition, out error))
+                {
+                    return false;
+                }
+
+                conditions.Add(condition);
+            }
+
+            var securityFilters = query.RowLevelSecurityDataFilters.GroupBy(f => f.PropertyName)
+                .Select(g => Filter.In(g.Key, g.Select(f => new BsonString(f.Value)))).ToArray();
+
+            var parts = new List<FilterDefinition<BsonDocument>>();
+            if (conditions.Any())
+            {
+                var next = 0;
+                var tokens = Tokenize(query.Shuffler);
+                var position = 0;
+                var where = tokens.Any() ? ParseOr(tokens, ref position, conditions, ref next) : Filter.And(conditions);
+                if (where == null || position != tokens.Count || (tokens.Any() && next != conditions.Count))
+                {
+                    error = "The where clause's brackets, __and and __or do not fit its conditions";
+                    return false;
+                }
+
+                parts.Add(where);
+            }
+
+            if (securityFilters.Any())
+            {
+                parts.Add(Filter.Or(securityFilters));
+            }
+
+            if (parts.Any())
+            {
+                filter = Filter.And(parts);
+            }
+
+            return true;
+        }
+
+        private static bool TryBuildCondition(ParsedSQLFilter parsedFilter, Type type, out FilterDefinition<BsonDocument> condition, out string error)
+        {
+            condition = null;
+            var field = FieldName(parsedFilter.PropertyName);
+            if (parsedFilter.Operator == Operators.Regex)
+            {
+                error = string.Empty;
+                condition = Filter.Regex(field, new BsonRegularExpression(parsedFilter.Values.First().Value));
+                return true;
+            }
+
+            var values = new List<BsonValue>();
+            foreach (var complexValue in parsedFilter.Values)
+            {
+                if (!TryConvert(parsedFilter.PropertyName, complexValue.Value, type, out var value, out error))
+                {
+                    return false;
+                }
+
+                values.Add(value);
+            }
+
+            error = string.Empty;
+            switch (parsedFilter.Operator)
+            {
+                case Operators.Ne:
+                    condition = Filter.Ne(field, values.First());
+                    break;
+                case Operators.Gt:
+                    condition = Filter.Gt(field, values.First());
+                    break;
+                case Operators.Gte:
+                    condition = Filter.Gte(field, values.First());
+                    break;
+                case Operators.Lt:
+                    condition = Filter.Lt(field, values.First());
+                    break;
+                case Operators.Lte:
+                    condition = Filter.Lte(field, values.First());
+                    break;
+                case Operators.In:
+                    condition = Filter.In(field, values);
+                    break;
+                case Operators.Nin:
+                    condition = Filter.Nin(field, values);
+                    break;
+                case Operators.Or:
+                    condition = Filter.Or(values.Select(value => Filter.Eq(field, value)));
+                    break;
+                case Operators.And:
+                    condition = Filter.All(field, values);
+                    break;
+                case Operators.Inc:
+                    if (values.Count < 2)
+                    {
+                        error = $"__inc on {parsedFilter.PropertyName} needs a first and a last value";
+                        return false;
+                    }
+
+                    condition = Filter.Gte(field, values[0]) & Filter.Lte(field, values[1]);
+                    break;
+                default:
+                    condition = Filter.Eq(field, values.First());
+                    break;
+            }
+
+            return true;
+        }
+
+        private static string FieldName(string propertyName)
+        {
+            return propertyName == "ItemId" ? "_id" : propertyName;
+        }
+
+        /// <summary>
+        /// Converts the text to the property's type (an array's or list's element type), as the
+        /// driver stores it.
+        /// </summary>
+        private static bool TryConvert(string propertyName, string text, Type type, out BsonValue value, out string error)
+        {
+            error = string.Empty;
+            value = null;
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            if (type.IsArray)
+            {
+                type = type.GetElementType();
+            }
+            else if (type.IsGenericType && typeof(IEnumerable).IsAssignableFrom(type))
+            {
+                type = type.GetGenericArguments()[0];
+            }
+
+            try
+            {
+                if (type == typeof(string) || type == typeof(object))
+                {
+                    value = new BsonString(text);
+                }
+                else if (type == typeof(DateTime))
+                {
+                    value = new BsonDateTime(DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal));
+                }
+                else if (type == typeof(Guid))
+                {
+                    value = new BsonString(Guid.Parse(text).ToString());
+                }
+                else if (type.IsEnum)
+                {
+                    value = new BsonInt32(Convert.ToInt32(Enum.Parse(type, text, true)));
+                }
+                else
+                {
+                    value = BsonValue.Create(Convert.ChangeType(text, type, CultureInfo.InvariantCulture));
+                }
+
+                return true;
+            }
+            catch (Exception)
+            {
+                error = $"Value '{text}' of {propertyName} can not be converted to {type.Name}";
+                return false;
+            }
+        }
+
+        #region Where skeleton
+
+        private static List<string> Tokenize(string shuffler)
+        {
+            var tokens = new List<string>();
+            var i = 0;
+            while (i < shuffler.Length)
+            {
+                if (shuffler[i] == '(' || shuffler[i] == ')')
+                {
+                    tokens.Add(shuffler[i++].ToString());
+                    continue;
+                }
+
+                var joiner = new[] { "__and", "__or" }.FirstOrDefault(j => string.Compare(shuffler, i, j, 0, j.Length, StringComparison.OrdinalIgnoreCase) == 0);
+                if (joiner != null)
+                {
+                    tokens.Add(joiner);
+                    i += joiner.Length;
+                    continue;
+                }
+
+                var end = i;
+                while (end < shuffler.Length && shuffler[end] != '(' && shuffler[end] != ')' &&
+                       string.Compare(shuffler, end, "__and", 0, 5, StringComparison.OrdinalIgnoreCase) != 0 &&
+                       string.Compare(shuffler, end, "__or", 0, 4, StringComparison.OrdinalIgnoreCase) != 0)
+                {
+                    end++;
+                }
+
+                tokens.Add(shuffler.Substring(i, end - i));
+                i = end;
+            }
+
+            return tokens;
+        }
+
+        /// <summary>
+        /// __or joins terms, __and joins factors (so __and binds first); a factor is a bracketed
+        /// expression or a property, which takes the next condition in order.
+        /// </summary>
+        private static FilterDefinition<BsonDocument> ParseOr(List<string> tokens, ref int position, List<FilterDefinition<BsonDocument>> conditions, ref int next)
+        {
+            var terms = new List<FilterDefinition<BsonDocument>> { ParseAnd(tokens, ref position, conditions, ref next) };
+            while (terms.Last() != null && position < tokens.Count && tokens[position] == "__or")
+            {
+                position++;
+                terms.Add(ParseAnd(tokens, ref position, conditions, ref next));
+            }
+
+            return terms.Contains(null) ? null : terms.Count == 1 ? terms[0] : Filter.Or(terms);
+        }
+
+        private static FilterDefinition<BsonDocument> ParseAnd(List<string> tokens, ref int position, List<FilterDefinition<BsonDocument>> conditions, ref int next)
+        {
+            var factors = new List<FilterDefinition<BsonDocument>> { ParseFactor(tokens, ref position, conditions, ref next) };
+            while (factors.Last() != null && position < tokens.Count && tokens[position] == "__and")
+            {
+                position++;
+                factors.Add(ParseFactor(tokens, ref position, conditions, ref next));
+            }
+
+            return factors.Contains(null) ? null : factors.Count == 1 ? factors[0] : Filter.And(factors);
+        }
+
+        private static FilterDefinition<BsonDocument> ParseFactor(List<string> tokens, ref int position, List<FilterDefinition<BsonDocument>> conditions, ref int next)
+        {
+            if (position >= tokens.Count || tokens[position] == ")" || tokens[position] == "__and" || tokens[position] == "__or")
+            {
+                return null;
+            }
+
+            if (tokens[position] == "(")
+            {
+                position++;
+                var inner = ParseOr(tokens, ref position, conditions, ref next);
+                if (inner == null || position >= tokens.Count || tokens[position] != ")")
+                {
+                    return null;
+                }
+
+                position++;
+                return inner;
+            }
+
+            position++;
+            return next < conditions.Count ? conditions[next++] : null;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,9 @@
+namespace Dalsalix.Zalvalor.PlatformDataService
+{
+    public class Program
+    {
+        public static void Main(string[] args)
+        {
+        }
+    }
+}
