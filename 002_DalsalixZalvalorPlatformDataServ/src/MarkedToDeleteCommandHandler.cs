@@ -52,7 +52,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             FilterDefinition<BsonDocument> filterDefinition;
             if (string.IsNullOrWhiteSpace(command.FilterQuery))
             {
-                filterDefinition = Builders<BsonDocument>.Filter.In("ItemId", command.ItemIds)
+                filterDefinition = Builders<BsonDocument>.Filter.In("_id", command.ItemIds)
                               & Builders<BsonDocument>.Filter.Or(Builders<BsonDocument>.Filter.In("RolesAllowedToDelete", securityContext.Roles),
                                   Builders<BsonDocument>.Filter.In("IdsAllowedToDelete", new[] { securityContext.UserId }));
             }
