@@ -12,7 +12,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Queries
 
         public string[] ErrorMessages { get; set; }
 
-        public int TotalRecordCount => Results.Count();
+        public int TotalRecordCount => Results?.Count() ?? 0;
         public AverageAge[] Results { get; set; }
     }
 
