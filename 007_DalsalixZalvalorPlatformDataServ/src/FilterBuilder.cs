@@ -134,11 +134,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
             var parts = new List<FilterDefinition<BsonDocument>>();
             if (conditions.Any())
             {
-                var next = 0;
                 var tokens = Tokenize(query.Shuffler);
-                var position = 0;
-                var where = tokens.Any() ? ParseOr(tokens, ref position, conditions, ref next) : Filter.And(conditions);
-                if (where == null || position != tokens.Count || (tokens.Any() && next != conditions.Count))
+                var skeleton = new SkeletonParser(tokens, conditions);
+                var where = tokens.Any() ? skeleton.Or() : Filter.And(conditions);
+                if (where == null || (tokens.Any() && (skeleton.Position != tokens.Count || !skeleton.AllConditionsTaken)))
                 {
                     error = "The where clause's brackets, __and and __or do not fit its conditions";
                     return false;
@@ -322,55 +321,63 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
         }
 
         /// <summary>
-        /// __or joins terms, __and joins factors (so __and binds first); a factor is a bracketed
-        /// expression or a property, which takes the next condition in order.
+        /// Reads the skeleton's tokens: __or joins terms, __and joins factors (so __and binds
+        /// first); a factor is a bracketed expression or a property, which takes the next
+        /// condition in order. A skeleton that does not fit gives null.
         /// </summary>
-        private static FilterDefinition<BsonDocument> ParseOr(List<string> tokens, ref int position, List<FilterDefinition<BsonDocument>> conditions, ref int next)
+        private class SkeletonParser
         {
-            var terms = new List<FilterDefinition<BsonDocument>> { ParseAnd(tokens, ref position, conditions, ref next) };
-            while (terms.Last() != null && position < tokens.Count && tokens[position] == "__or")
+            private readonly List<string> tokens;
+            private readonly List<FilterDefinition<BsonDocument>> conditions;
+            private int next;
+
+            public SkeletonParser(List<string> tokens, List<FilterDefinition<BsonDocument>> conditions)
             {
-                position++;
-                terms.Add(ParseAnd(tokens, ref position, conditions, ref next));
+                this.tokens = tokens;
+                this.conditions = conditions;
             }
 
-            return terms.Contains(null) ? null : terms.Count == 1 ? terms[0] : Filter.Or(terms);
-        }
+            public int Position { get; private set; }
 
-        private static FilterDefinition<BsonDocument> ParseAnd(List<string> tokens, ref int position, List<FilterDefinition<BsonDocument>> conditions, ref int next)
-        {
-            var factors = new List<FilterDefinition<BsonDocument>> { ParseFactor(tokens, ref position, conditions, ref next) };
-            while (factors.Last() != null && position < tokens.Count && tokens[position] == "__and")
+            public bool AllConditionsTaken => this.next == this.conditions.Count;
+
+            public FilterDefinition<BsonDocument> Or() => this.Joined("__or", this.And, Filter.Or);
+
+            private FilterDefinition<BsonDocument> And() => this.Joined("__and", this.Factor, Filter.And);
+
+            private FilterDefinition<BsonDocument> Joined(string joiner, Func<FilterDefinition<BsonDocument>> operand, Func<IEnumerable<FilterDefinition<BsonDocument>>, FilterDefinition<BsonDocument>> combine)
             {
-                position++;
-                factors.Add(ParseFactor(tokens, ref position, conditions, ref next));
+                var operands = new List<FilterDefinition<BsonDocument>> { operand() };
+                while (operands.Last() != null && this.Position < this.tokens.Count && this.tokens[this.Position] == joiner)
+                {
+                    this.Position++;
+                    operands.Add(operand());
+                }
+
+                return operands.Contains(null) ? null : operands.Count == 1 ? operands[0] : combine(operands);
             }
 
-            return factors.Contains(null) ? null : factors.Count == 1 ? factors[0] : Filter.And(factors);
-        }
-
-        private static FilterDefinition<BsonDocument> ParseFactor(List<string> tokens, ref int position, List<FilterDefinition<BsonDocument>> conditions, ref int next)
-        {
-            if (position >= tokens.Count || tokens[position] == ")" || tokens[position] == "__and" || tokens[position] == "__or")
+            private FilterDefinition<BsonDocument> Factor()
             {
-                return null;
-            }
-
-            if (tokens[position] == "(")
-            {
-                position++;
-                var inner = ParseOr(tokens, ref position, conditions, ref next);
-                if (inner == null || position >= tokens.Count || tokens[position] != ")")
+                if (this.Position >= this.tokens.Count || new[] { ")", "__and", "__or" }.Contains(this.tokens[this.Position]))
                 {
                     return null;
                 }
 
-                position++;
+                if (this.tokens[this.Position++] != "(")
+                {
+                    return this.next < this.conditions.Count ? this.conditions[this.next++] : null;
+                }
+
+                var inner = this.Or();
+                if (inner == null || this.Position >= this.tokens.Count || this.tokens[this.Position] != ")")
+                {
+                    return null;
+                }
+
+                this.Position++;
                 return inner;
             }
-
-            position++;
-            return next < conditions.Count ? conditions[next++] : null;
         }
 
         #endregion
