@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Dalsalix.Zalvalor.PlatformDataService.DataStructures;
@@ -285,39 +286,15 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
 
         #region Where skeleton
 
+        /// <summary>
+        /// The skeleton's brackets, joiners (in lower case) and property names, in order.
+        /// </summary>
         private static List<string> Tokenize(string shuffler)
         {
-            var tokens = new List<string>();
-            var i = 0;
-            while (i < shuffler.Length)
-            {
-                if (shuffler[i] == '(' || shuffler[i] == ')')
-                {
-                    tokens.Add(shuffler[i++].ToString());
-                    continue;
-                }
-
-                var joiner = new[] { "__and", "__or" }.FirstOrDefault(j => string.Compare(shuffler, i, j, 0, j.Length, StringComparison.OrdinalIgnoreCase) == 0);
-                if (joiner != null)
-                {
-                    tokens.Add(joiner);
-                    i += joiner.Length;
-                    continue;
-                }
-
-                var end = i;
-                while (end < shuffler.Length && shuffler[end] != '(' && shuffler[end] != ')' &&
-                       string.Compare(shuffler, end, "__and", 0, 5, StringComparison.OrdinalIgnoreCase) != 0 &&
-                       string.Compare(shuffler, end, "__or", 0, 4, StringComparison.OrdinalIgnoreCase) != 0)
-                {
-                    end++;
-                }
-
-                tokens.Add(shuffler.Substring(i, end - i));
-                i = end;
-            }
-
-            return tokens;
+            return Regex.Split(shuffler, @"(__and|__or|\(|\))", RegexOptions.IgnoreCase)
+                .Where(token => token.Length > 0)
+                .Select(token => token.Equals("__and", StringComparison.OrdinalIgnoreCase) || token.Equals("__or", StringComparison.OrdinalIgnoreCase) ? token.ToLower() : token)
+                .ToList();
         }
 
         /// <summary>
