@@ -4,7 +4,8 @@ using Dalsalix.Zalvalor.GraphQL.Entity;
 namespace Dalsalix.Zalvalor.Example.Entities
 {
     /// <summary>
-    /// The example's entity plug-in: a person, and the address it is connected to.
+    /// The example's entity plug-in: a person, the address it is connected to, and the
+    /// denormalized view of the two that a lives-at connection keeps.
     /// </summary>
     public class Person : EntityBase
     {
@@ -20,5 +21,11 @@ namespace Dalsalix.Zalvalor.Example.Entities
         public string Street { get; set; }
         public string City { get; set; }
         public string OwnerName { get; set; }
+    }
+
+    public class PersonAddressView : EntityBase
+    {
+        public string Person_Name { get; set; }
+        public string Address_City { get; set; }
     }
 }

@@ -97,16 +97,20 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
         public async Task GetConnections_answers_the_callers_connections_with_parent_and_child()
         {
             var (personId, fileId, _) = await this.PhotoAsync();
+            var addressId = NewId();
+            await this.service.CommandAsync("Insert", new { EntityName = "Address", JsonString = $"{{\"ItemId\":\"{addressId}\",\"City\":\"Oslo\",\"Language\":\"EN\",\"Tags\":[\"address\"]}}" });
+            await this.service.CommandAsync("Connect", new { ParentEntityName = "Person", ParentEntityID = personId, ChildEntityName = "Address", ChildEntityID = addressId, ItemId = NewId(), Tags = new[] { "lives-at" }, DenormalizedViewId = NewId() });
             var filters = new[] { new { PropertyName = "ParentEntityID", Value = personId } };
 
             var plain = await this.service.QueryAsync("GetConnections", new { DataFilters = filters });
-            var expanded = await this.service.QueryAsync("GetConnections", new { DataFilters = filters, ExpandParent = true, ParentEntityFields = new[] { "Name" }, ExpandChild = true, ChildEntityFields = new[] { "ItemId" } });
+            var expanded = await this.service.QueryAsync("GetConnections", new { DataFilters = filters, ExpandParent = true, ParentEntityFields = new[] { "Name" }, ExpandChild = true, ChildEntityFields = new[] { "ItemId", "Person_Name" } });
             var stranger = await this.service.QueryAsync("GetConnections", new { DataFilters = filters }, "u9", "appuser");
             var mistake = await this.service.QueryAsync("GetConnections", new { DataFilters = new[] { new { PropertyName = "Colour", Value = "red" } } });
 
-            Assert.Equal(1, plain.Value<int>("totalRecordCount"));
+            Assert.Equal(3, plain.Value<int>("totalRecordCount"));
             Assert.Equal("Pic", expanded["results"][0]["Parent"].Value<string>("Name"));
-            Assert.Equal(fileId, expanded["results"][0]["Child"].Value<string>("ItemId"));
+            Assert.Contains(fileId, expanded["results"].Select(r => r["Child"].Value<string>("ItemId")));
+            Assert.Contains("Pic", expanded["results"].Select(r => r["Child"].Value<string>("Person_Name")));
             Assert.Equal(0, stranger.Value<int>("totalRecordCount"));
             Assert.Equal("Property Colour is not defined", ErrorOf(mistake));
         }
