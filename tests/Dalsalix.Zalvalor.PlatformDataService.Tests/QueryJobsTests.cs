@@ -61,16 +61,6 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
             return (personId, fileId, connectionId);
         }
 
-        /// <summary>
-        /// An address in the city, connected to the person with lives-at and a view id.
-        /// </summary>
-        private async Task LivesAtAsync(string personId, string city)
-        {
-            var addressId = NewId();
-            await this.service.CommandAsync("Insert", new { EntityName = "Address", JsonString = $"{{\"ItemId\":\"{addressId}\",\"City\":\"{city}\",\"Language\":\"EN\",\"Tags\":[\"address\"]}}" });
-            await this.service.CommandAsync("Connect", new { ParentEntityName = "Person", ParentEntityID = personId, ChildEntityName = "Address", ChildEntityID = addressId, ItemId = NewId(), Tags = new[] { "lives-at" }, DenormalizedViewId = NewId() });
-        }
-
         [Fact]
         public async Task GetFilteredComplex_answers_from_data_filters()
         {
@@ -89,7 +79,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
             var city = NewId();
             await this.service.InsertPersonAsync(new { Name = "Ann Lee", City = city });
             var personId = await this.service.InsertPersonAsync(new { Name = "Lee", City = "Elsewhere" });
-            await this.LivesAtAsync(personId, city);
+            await this.service.LivesAtAsync(personId, new { City = city });
 
             var people = await this.service.QueryAsync("FullTextSearch", new { EntityName = "Person", SearchText = $"lee {city}", Text = "select<Name> from<Person> where<> pageNumber=<0> pageSize=<10>" });
             var views = await this.service.QueryAsync("FullTextSearch", new { EntityName = "PersonAddressView", SearchText = city, Text = "select<Person_Name> from<PersonAddressView> where<> pageNumber=<0> pageSize=<10>" });
@@ -105,7 +95,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
         public async Task GetConnections_answers_the_callers_connections_with_parent_and_child()
         {
             var (personId, fileId, _) = await this.PhotoAsync();
-            await this.LivesAtAsync(personId, "Oslo");
+            await this.service.LivesAtAsync(personId, new { City = "Oslo" });
             var filters = new[] { new { PropertyName = "ParentEntityID", Value = personId } };
 
             var plain = await this.service.QueryAsync("GetConnections", new { DataFilters = filters });

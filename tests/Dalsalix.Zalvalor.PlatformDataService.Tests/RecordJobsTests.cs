@@ -78,10 +78,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
         public async Task Update_changes_the_fields_and_their_mirrors_and_copies_tracked_fields_to_children()
         {
             var personId = await this.service.InsertPersonAsync(new { Name = "Old Name", Age = 20 });
-            var addressId = Guid.NewGuid().ToString();
-            await this.service.CommandAsync("Insert", new { EntityName = "Address", JsonString = $"{{\"ItemId\":\"{addressId}\",\"Street\":\"Main\",\"OwnerName\":\"Old Name\",\"Language\":\"EN\",\"Tags\":[\"address\"]}}" });
-            var connected = await this.service.CommandAsync("Connect", new { ParentEntityName = "Person", ParentEntityID = personId, ChildEntityName = "Address", ChildEntityID = addressId, ItemId = Guid.NewGuid().ToString(), Tags = new[] { "lives-at" }, DenormalizedViewId = Guid.NewGuid().ToString() });
-            Assert.Equal(0, connected.Value<int>("StatusCode"));
+            var addressId = await this.service.LivesAtAsync(personId, new { Street = "Main", OwnerName = "Old Name" });
 
             var reply = await this.service.CommandAsync("Update", new { EntityName = "Person", JsonString = $"{{\"ItemId\":\"{personId}\",\"Name\":\"New Name\"}}" });
 

@@ -115,6 +115,23 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
             Assert.Equal(0, reply.Value<int>("StatusCode"));
             return id;
         }
+
+        /// <summary>
+        /// Inserts an Address with the given fields (ItemId, Language and the "address" tag added) and
+        /// connects the person to it with lives-at and a new view id.
+        /// </summary>
+        public async Task<string> LivesAtAsync(string personId, object addressFields)
+        {
+            var address = JObject.FromObject(addressFields);
+            var id = Guid.NewGuid().ToString();
+            address["ItemId"] = id;
+            address["Language"] = "EN";
+            address["Tags"] = new JArray("address");
+            await this.CommandAsync("Insert", new { EntityName = "Address", JsonString = address.ToString() });
+            var reply = await this.CommandAsync("Connect", new { ParentEntityName = "Person", ParentEntityID = personId, ChildEntityName = "Address", ChildEntityID = id, ItemId = Guid.NewGuid().ToString(), Tags = new[] { "lives-at" }, DenormalizedViewId = Guid.NewGuid().ToString() });
+            Assert.Equal(0, reply.Value<int>("StatusCode"));
+            return id;
+        }
     }
 
     [CollectionDefinition("service")]
