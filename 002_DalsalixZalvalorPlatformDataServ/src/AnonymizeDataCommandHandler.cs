@@ -82,17 +82,17 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
 
         /// <summary>
         /// The caller may update if their user id or any of their roles appears in the record's
-        /// update lists. Both lists must be non-null.
+        /// update lists. A missing list grants nothing.
         /// </summary>
         private bool IsAllowedToUpdate(OwnedEntity entity)
         {
             var securityContext = securityContextProvider.GetSecurityContext();
             var isAllowedToUpdate = false;
-            if (entity.IdsAllowedToUpdate.Contains(securityContext.UserId))
+            if ((entity.IdsAllowedToUpdate ?? new string[0]).Contains(securityContext.UserId))
             {
                 isAllowedToUpdate = true;
             }
-            else if (entity.RolesAllowedToUpdate.Any(x => securityContext.Roles.Contains(x)))
+            else if ((entity.RolesAllowedToUpdate ?? new string[0]).Any(x => securityContext.Roles.Contains(x)))
             {
                 isAllowedToUpdate = true;
             }

@@ -59,7 +59,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             var entities = commandRepository.GetEntities(parsedResult.EntityName, filter);
             if (!entities.Any())
             {
-                response.Errors = new ValidationResult(new List<ValidationFailure>() { new ValidationFailure("No record found for the passed query. Also consider row-level security filter.", errorMessage) });
+                response.Errors = new ValidationResult(new List<ValidationFailure>() { new ValidationFailure("Exception", "No record found for the passed query. Also consider row-level security filter.") });
                 return response;
             }
 
@@ -77,9 +77,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             // Only the lists given in the command are replaced. A null list is left as it is, but
             // an empty array clears it.
             Dictionary<string, string[]> updates = CreateRowLevelSecurityUpdates(command);
-            // This write reuses the same filter, so a record that begins to match after the check
-            // is also changed.
-            await commandRepository.UpdateRowLevelSecurity(parsedResult.EntityName, updates, filter);
+            // The write is limited to the records checked above, so a record that begins to match
+            // after the check is left as it is.
+            await commandRepository.UpdateRowLevelSecurity(parsedResult.EntityName, updates, filter & Builders<BsonDocument>.Filter.In("_id", entities.Select(e => e.ItemId)));
 
             return response;
         }

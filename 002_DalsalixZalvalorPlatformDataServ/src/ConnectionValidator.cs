@@ -59,8 +59,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
         /// </summary>
         private bool MustHaveExistingConnectableEntitiesIfSpecified(Connection connection, string parentEntityName)
         {
-            // Reached only after HaveParentEntity passed in this cascade.
+            // Reached only after HaveParentEntity passed in this cascade. A parent with no
+            // connectable entities specified accepts any child.
             var parentEntity = commandRepository.GetEntityByName(parentEntityName);
+            if (parentEntity.ConnectableEntities == null || !parentEntity.ConnectableEntities.Any()) return true;
             if (parentEntity.ConnectableEntities.Any(ce => ce.Equals(connection.ChildEntityName, StringComparison.InvariantCultureIgnoreCase)).Equals(false))  return false;
             return true;
         }

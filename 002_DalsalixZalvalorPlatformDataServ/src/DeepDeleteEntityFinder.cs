@@ -16,8 +16,16 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             this.connectionRepository = connectionRepository;
         }
 
-        public IEnumerable<DeletableEntity> FindDeletableEntities(string parentEntityName, string parentId, IEnumerable<Relation> relations)
+        public IEnumerable<DeletableEntity> FindDeletableEntities(string parentEntityName, string parentId, IEnumerable<Relation> relations, HashSet<string> visited = null)
         {
+            // Each record is walked once, so a cycle of relations ends and a record reached twice
+            // is yielded once.
+            visited = visited ?? new HashSet<string>();
+            if (!visited.Add(parentEntityName + "/" + parentId))
+            {
+                yield break;
+            }
+
             var parentRelations = relations.Where(r => r.ParentEntityName.Equals(parentEntityName));
 
             foreach (var parentRelation in parentRelations)
@@ -28,7 +36,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 foreach (var parentChildConnection in parentConnections)
                 {
                     var nestedDeletableEntities = FindDeletableEntities(
-                        parentChildConnection.ChildEntityName, parentChildConnection.ChildEntityID, relations
+                        parentChildConnection.ChildEntityName, parentChildConnection.ChildEntityID, relations, visited
                         );
                     foreach (var deletableEntity in nestedDeletableEntities)
                         yield return deletableEntity;

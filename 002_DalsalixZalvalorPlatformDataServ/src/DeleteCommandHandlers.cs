@@ -87,6 +87,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             var t = primaryEntityCache.GetPrimaryEntityType(command.EntityName);
 
             var oldData = validationRepository.GetFullItemById(id.ToString(), command.EntityName, t);
+            // The record is deleted before the activity and the event are published, so a failed
+            // delete publishes neither.
+            await commandRepository.Delete(command.EntityName, jsonResult.PrimaryEntity);
             if (tenantInfoRepository.GetTenantByID(securityContext.TenantId).ActivityPublishingEnabled)
             {
                 var activityToPublish = new PlatformActivity
@@ -107,8 +110,6 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 await genericEventPublisher.PublishAsync(command.EventData.EventType, command.EventData.EventPayload, command.JsonString);
             }
             ChangeLogs changeLogObject = ChangeLogs.Deleted(securityContext.TenantId, command.EntityName, id.ToString(), command, oldData, securityContext.UserId, securityContext.Language, (EntityBase)oldData, "Delete Operation");
-
-            await commandRepository.Delete(command.EntityName, jsonResult.PrimaryEntity);
 
             await commandRepository.SaveChangeLogsAsync(new ChangeLogs[] { changeLogObject });
 

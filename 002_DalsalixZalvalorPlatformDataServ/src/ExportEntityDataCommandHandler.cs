@@ -60,13 +60,20 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             var data = commandRepository.GetEntities(builtFilters, parsedSQLQuery);
 
             //create csv
-            await entityExportService.ExportAsync(data, parsedSQLQuery.Fields.ToList(),
-                                                          command.ColumnTemplates,
-                                                          command.TimezoneOffset,
-                                                          command.DataSeparator,
-                                                          command.NewLineSeparator,
-                                                          command.FileId,
-                                                          command.FileNameWithExtension);
+            try
+            {
+                await entityExportService.ExportAsync(data, parsedSQLQuery.Fields.ToList(),
+                                                              command.ColumnTemplates,
+                                                              command.TimezoneOffset,
+                                                              command.DataSeparator,
+                                                              command.NewLineSeparator,
+                                                              command.FileId,
+                                                              command.FileNameWithExtension);
+            }
+            catch (System.Exception ex)
+            {
+                commandResponse.SetError("Export", ex.Message);
+            }
 
             await NotifyToClinetAsync(command.FileId, commandResponse.StatusCode.Equals(0), commandResponse.ErrorMessages.FirstOrDefault());
             return commandResponse;

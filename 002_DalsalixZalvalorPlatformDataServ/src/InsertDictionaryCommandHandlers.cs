@@ -55,12 +55,12 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 return response;
             }
 
-            command.Data.Add("_id",command.Data["ItemId"]);
+            command.Data["_id"] = command.Data["ItemId"];
             command.Data.Remove("ItemId");
 
             var securityContext = securityContextProvider.GetSecurityContext();
-            command.Data.Add("CreatedBy", securityContext.UserId);
-            command.Data.Add("CreationTime",DateTime.UtcNow.ToString(CultureInfo.InvariantCulture));
+            command.Data["CreatedBy"] = securityContext.UserId;
+            command.Data["CreationTime"] = DateTime.UtcNow.ToString(CultureInfo.InvariantCulture);
 
             await commandRepository.InsertAsDictionary(command.Data, command.Name);
 

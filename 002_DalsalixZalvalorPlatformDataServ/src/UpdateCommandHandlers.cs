@@ -86,6 +86,11 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
 
             var type = primaryEntityCache.GetPrimaryEntityType(command.EntityName);
             var oldData = (EntityBase)validationRepository.GetFullItemById(Id.ToString(), command.EntityName, type);
+            if (oldData == null)
+            {
+                response.SetError("ItemId", "Item doesn't exist or you don't have enough permission");
+                return response;
+            }
             var oldDataJson = JsonConvert.SerializeObject(oldData);
             #endregion
 

@@ -100,7 +100,12 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             }
 
             var entitiesForUpdate = commandRepository.GetEntitiesForUpdateFilter(type, acceptableUpdates, extendedFilters);
-            updateWithFilterValidator.IsSatisfiedby(entitiesForUpdate);
+            var validationResult = updateWithFilterValidator.IsSatisfiedby(entitiesForUpdate);
+            if (!validationResult.IsValid)
+            {
+                response.Errors = validationResult;
+                return response;
+            }
 
             await commandRepository.UpdateWithFilter(command.EntityName, extendedFilters, acceptableUpdates);
 

@@ -71,7 +71,12 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             
             var entityArrayType = primaryEntityType.MakeArrayType();
             var commandEntities = JsonConvert.DeserializeObject(command.JsonString, entityArrayType) as object[];
-            var commandEntityIds = commandEntities.Select(entity => entity.GetType().GetProperty("ItemId").GetValue(entity).ToString()).ToArray();
+            var commandEntityIds = commandEntities.Select(entity => entity.GetType().GetProperty("ItemId").GetValue(entity)?.ToString()).ToArray();
+            if (commandEntityIds.Any(string.IsNullOrEmpty))
+            {
+                response.SetError("ItemId", "Entity has no item id");
+                return response;
+            }
             var existingEntities = commandRepository.GetAllEntitiesByIds( primaryEntityType, commandEntityIds);
 
             var validationResult = ValidateEntities(
