@@ -75,20 +75,23 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             var bsonElements = new List<BsonElement> { groupclause, aggregateclause };
             var projection = new BsonDocument(bsonElements);
 
-            // pageNumber is zero-based: pageSize 20 and pageNumber 2 skip 40 groups.
+            // pageNumber is zero-based: pageSize 20 and pageNumber 2 skip 40 groups. The groups
+            // are sorted by their key first, so consecutive pages neither repeat nor skip one.
             var skip = pageSize * pageNumber;
 
             var pipelines = mongodbDataContextProvider.GetTenantDataContext()
                 .GetCollection<BsonDocument>(collectionName).Aggregate()
                 .Match(filter)
-                .Group(projection).Skip(skip).Limit(pageSize);
+                .Group(projection).Sort(new BsonDocument("_id", 1)).Skip(skip).Limit(pageSize);
 
             // The total is the number of distinct group-field values under the same filter,
-            // counted separately from the paged groups.
-            var result = mongodbDataContextProvider.GetTenantDataContext()
-                .GetCollection<BsonDocument>(collectionName)
-                .Distinct<BsonValue>(distinctFieldName, filter).ToEnumerable();
-            totalRecordCount = result.Count();
+            // counted separately from the paged groups. With no group field there is one group
+            // when any record matches.
+            var collection = mongodbDataContextProvider.GetTenantDataContext()
+                .GetCollection<BsonDocument>(collectionName);
+            totalRecordCount = string.IsNullOrWhiteSpace(distinctFieldName)
+                ? Math.Min(1, collection.CountDocuments(filter))
+                : collection.Distinct<BsonValue>(distinctFieldName, filter).ToEnumerable().Count();
 
             return pipelines.ToEnumerable();
         }

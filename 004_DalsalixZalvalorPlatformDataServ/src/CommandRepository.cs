@@ -92,16 +92,13 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
 
         public Task Update(string entityName, string itemId, Dictionary<string, object> updates)
         {
-            // BsonDocument(true) allows duplicate element names, so each entry becomes its own
-            // "$set" element rather than overwriting the previous one; with the default
-            // constructor a second Add of "$set" would throw.
-            var bsonDocument = new BsonDocument(true);
+            // Every field goes into the one "$set" document.
+            var bsonDocument = new BsonDocument("$set", new BsonDocument());
             foreach (KeyValuePair<string, object> item in updates)
             {
                 var document = new BsonDocument(item.Key, BsonValue.Create(item.Value));
-                // One "$set" element per field keeps each value typed through BsonValue.Create; an
-                // empty updates dictionary yields an empty update document.
-                bsonDocument.Add("$set", document);
+                // Each value is typed through BsonValue.Create.
+                bsonDocument["$set"].AsBsonDocument.Merge(document, true);
             }
 
             // Only documents not marked for deletion are updated, so a soft-deleted record with
@@ -268,13 +265,12 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             // Soft-deleted documents are excluded from every filtered update regardless of the
             // caller's filter.
             filter = filter & FilterBuilder.IsMarkedToDeleteFilter;
-            // Duplicate element names are allowed so that each field gets its own "$set" entry, as
-            // in Update.
-            var bson = new BsonDocument(true);
+            // Every field goes into the one "$set" document, as in Update.
+            var bson = new BsonDocument("$set", new BsonDocument());
             foreach (KeyValuePair<string, object> item in updates)
             {
                 var doc = new BsonDocument(item.Key, BsonValue.Create(item.Value));
-                bson.Add("$set", doc);
+                bson["$set"].AsBsonDocument.Merge(doc, true);
             }
             return mongodbDataContextProvider.GetTenantDataContext().GetCollection(entityName).UpdateManyAsync(filter, bson);
         }
@@ -402,13 +398,13 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
 
         public Task UpdateRowLevelSecurity(string entityName, Dictionary<string, string[]> updates, FilterDefinition<BsonDocument> filter)
         {
-            // Duplicate names allowed so every access-control field gets its own "$set"; unlike
-            // the other updates, no soft-delete filter is added.
-            BsonDocument bsonDocument = new BsonDocument(true);
+            // Every access-control field goes into the one "$set" document; unlike the other
+            // updates, no soft-delete filter is added.
+            BsonDocument bsonDocument = new BsonDocument("$set", new BsonDocument());
             foreach (KeyValuePair<string, string[]> item in updates)
             {
                 var document = new BsonDocument(item.Key, BsonValue.Create(item.Value));
-                bsonDocument.Add("$set", document);
+                bsonDocument["$set"].AsBsonDocument.Merge(document, true);
             }
             return mongodbDataContextProvider.GetTenantDataContext().GetCollection(entityName).UpdateManyAsync(filter, bsonDocument);
         }

@@ -60,9 +60,8 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
 
             foreach (var update in childEntityUpdates)
             {
-                // Duplicate names are allowed, so each change adds its own "$set" element instead
-                // of merging into one.
-                var toSet = new BsonDocument(true);
+                // All changes go into one "$set" document; a later change of the same field wins.
+                var toSet = new BsonDocument("$set", new BsonDocument());
 
                 foreach (var keyValuePair in update.Changes)
                 {
@@ -72,7 +71,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                             keyValuePair.Key, BsonValue.Create(keyValuePair.Value)
                         }
                     };
-                    toSet.Add("$set", newBsonElement);
+                    toSet["$set"].AsBsonDocument.Merge(newBsonElement, true);
                 }
 
                 // Matches on a single field/value pair. Only the first matching document is

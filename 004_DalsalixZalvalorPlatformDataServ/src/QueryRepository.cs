@@ -61,8 +61,8 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             }
 
             var sortDef = queryRequest.SortOrder == SortOrder.Descending
-                    ? Builders<BsonDocument>.Sort.Descending(queryRequest.DistinctPropertyName)
-                    : Builders<BsonDocument>.Sort.Ascending(queryRequest.DistinctPropertyName);
+                    ? Builders<BsonDocument>.Sort.Descending("_id")
+                    : Builders<BsonDocument>.Sort.Ascending("_id");
 
             // Each group's _id holds one distinct value of the property, and count holds the
             // number of matching documents that share it.
@@ -778,7 +778,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                 IFindFluent<BsonDocument, BsonDocument> childQueryResult;
                 if (query.ExpandParent)
                 {
-                    if (query.ParentEntityFields != null && query.ParentEntityFields.Any())
+                    if (query.ParentEntityFields == null || !query.ParentEntityFields.Any())
                     {
                         childQueryResult = parentCollection.Find(childFilter & finalSecurityFilter).Project(parentProjection);
                     }
@@ -797,7 +797,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                 IFindFluent<BsonDocument, BsonDocument> parentQueryResult;
                 if (query.ExpandChild)
                 {
-                    if (query.ChildEntityFields != null && query.ChildEntityFields.Any())
+                    if (query.ChildEntityFields == null || !query.ChildEntityFields.Any())
                     {
                         parentQueryResult = childCollection.Find(parentFilter & finalSecurityFilter).Project(childProjection);
                     }
@@ -970,7 +970,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                 IFindFluent<BsonDocument, BsonDocument> parentQueryResult;
                 if (query.ExpandParent)
                 {
-                    if (query.ParentEntityFields != null && query.ParentEntityFields.Any())
+                    if (query.ParentEntityFields == null || !query.ParentEntityFields.Any())
                     {
                         parentQueryResult = parentCollection.Find(parentFilter & finalSecurityFilter).Project(parentProjection);
                     }
@@ -989,7 +989,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                 IFindFluent<BsonDocument, BsonDocument> childQueryResult;
                 if (query.ExpandChild)
                 {
-                    if (query.ChildEntityFields != null && query.ChildEntityFields.Any())
+                    if (query.ChildEntityFields == null || !query.ChildEntityFields.Any())
                     {
                         childQueryResult = childCollection.Find(childFilter & finalSecurityFilter).Project(childProjection);
                     }
@@ -1155,7 +1155,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                 IFindFluent<BsonDocument, BsonDocument> parentQueryResult;
                 if (query.ExpandParent)
                 {
-                    if (query.ParentEntityFields != null && query.ParentEntityFields.Any())
+                    if (query.ParentEntityFields == null || !query.ParentEntityFields.Any())
                     {
                         parentQueryResult = parentCollection.Find(parentFilter & finalSecurityFilter).Project(parentProjection);
                     }
@@ -1175,7 +1175,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                 IFindFluent<BsonDocument, BsonDocument> childQueryResult;
                 if (query.ExpandChild)
                 {
-                    if (query.ChildEntityFields != null && query.ChildEntityFields.Any())
+                    if (query.ChildEntityFields == null || !query.ChildEntityFields.Any())
                     {
                         childQueryResult = childCollection.Find(childFilter & finalSecurityFilter).Project(childProjection);
                     }

@@ -75,7 +75,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                             // The type is looked up in the assembly named TagValidators; an
                             // unknown name gives a null type.
                             var serviceType = Type.GetType($"{validatorRegistration.ValidatorType}, TagValidators");
-                            var validatorInstance = serviceProvider.GetService(serviceType);
+                            var validatorInstance = serviceType == null ? null : serviceProvider.GetService(serviceType);
                             if (validatorInstance is null)
                             {
                                 string msg = $"No tag validator instance of type: {serviceType} found for TagName: {tagName} that AppliesToEntity: {entityName} in tenant: {tenantId}.";
