@@ -34,9 +34,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
 
         public static string CreateAverageResponse(decimal result)
         {
-            // The decimal is formatted with the current culture, so a comma decimal separator
-            // would produce invalid JSON for the parse in CreateDynamicJson.
-            var resultJson = $"[{{\"Average\":{result}}}]";
+            // The decimal is formatted with the invariant culture, so the JSON number keeps its
+            // decimal point whatever the current culture.
+            var resultJson = $"[{{\"Average\":{result.ToString(System.Globalization.CultureInfo.InvariantCulture)}}}]";
             return CreateDynamicJson(1, resultJson);
         }
 
@@ -88,9 +88,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
 
         public static string CreateJsonResponse(long totalRecordCount, IAggregateFluent<BsonDocument> result)
         {
-            // Blocks on the async list. Shell output mode may emit forms such as ObjectId("...")
-            // that JArray.Parse cannot read.
-            var resultJson = result.ToListAsync().Result.ToJson(new JsonWriterSettings { OutputMode = JsonOutputMode.Shell });
+            // Blocks on the async list. Relaxed extended JSON writes ObjectIds and dates as
+            // {"$oid": ...} and {"$date": ...} objects, which JArray.Parse reads.
+            var resultJson = result.ToListAsync().Result.ToJson(new JsonWriterSettings { OutputMode = JsonOutputMode.RelaxedExtendedJson });
             return CreateDynamicJson(totalRecordCount, resultJson);
         }
 

@@ -285,10 +285,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
             }
             catch(Exception ex)
             {
-                // An exception thrown before any item is added yields one failed result that
-                // carries the message.
+                // An exception adds one failed result, after those already parsed, that carries
+                // the message.
                 resultList.Add(new JsonParseResult());
-                resultList[0].ErrorMessages.Add(ex.Message);
+                resultList[resultList.Count - 1].ErrorMessages.Add(ex.Message);
             }
 
             return resultList;

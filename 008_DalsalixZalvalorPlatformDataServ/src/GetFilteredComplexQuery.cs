@@ -32,7 +32,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Queries
         {
             var sql = ConvertGetFilteredComplexQueryToSql(this);
 
-            return new GetBySqlFilterQuery {  Text = sql, EntityName = EntityName, FromGetFilteredComplex = true };
+            return new GetBySqlFilterQuery {  Text = sql, EntityName = EntityName, FromGetFilteredComplex = true, IsRoot = IsRoot };
         }
 
         private static string ConvertGetFilteredComplexQueryToSql(GetFilteredComplexQuery query)

@@ -59,6 +59,8 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
                 var parseErrorMessage = string.Empty;
                 var securityContext = securityContextProvider.GetSecurityContext();
                 var parsedSqlQuery = SqlQueryParser.GetParsedSQLQuery(query.FilterQuery, primaryEntityCache, securityContext);
+                if (parsedSqlQuery.ParseErrors.Any())
+                    return new StringResult("Sql Query", parsedSqlQuery.ParseErrors.First());
 
                 var userReadableFields = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(parsedSqlQuery.EntityName);
                 if (!userReadableFields.Any())
@@ -84,8 +86,8 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
             var results = aggregatePipeline.Execute(out totalCount).Select(r =>
                 new AggregateSumResult
                 {
-                    Sum = double.Parse($"{r["Count"]}"),
-                    Value = r["_id"].IsBsonNull ? string.Empty : r["_id"].AsString
+                    Sum = double.Parse($"{r["Count"]}", System.Globalization.CultureInfo.InvariantCulture),
+                    Value = r["_id"].IsBsonNull ? string.Empty : r["_id"].ToString()
                 });
 
             return new StringResult(JsonConvert.SerializeObject(new

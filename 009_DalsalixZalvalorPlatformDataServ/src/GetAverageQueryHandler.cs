@@ -150,10 +150,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
             this.aggregatePipeline.SetFilters(filter);
             var data = this.aggregatePipeline.ExecuteForAverage();
             // Each result row must carry a "Count" value that parses as a double. double.Parse
-            // uses the current culture and throws on anything else.
+            // reads it with the invariant culture and throws on anything else.
             var bucketData = data.Select(r => new
             {
-                Count = double.Parse(r["Count"].ToString())
+                Count = double.Parse(r["Count"].ToString(), System.Globalization.CultureInfo.InvariantCulture)
             });
             // The fixed Facets and FacetColumns values keep this payload in the same shape as the
             // other query results.
