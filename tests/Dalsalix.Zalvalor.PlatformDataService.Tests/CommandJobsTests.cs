@@ -80,10 +80,12 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
 
             var reply = await this.service.CommandAsync("UpdateWithFilter", new { EntityName = "Person", JsonString = "{\"Age\":77}", Text = text });
             var mistake = await this.service.CommandAsync("UpdateWithFilter", new { EntityName = "Person", JsonString = "{\"Colour\":\"red\"}", Text = text });
+            var invalid = await this.service.CommandAsync("UpdateWithFilter", new { EntityName = "Person", JsonString = "{\"Age\":5,\"Tags\":[\"unknown\"]}", Text = text });
 
             Assert.Equal(0, reply.Value<int>("StatusCode"));
             Assert.Equal(new[] { 77, 77 }, (await this.SelectAsync("Age", "Person", $"City= __eql({city})")).Select(r => r.Value<int>("Age")));
             Assert.StartsWith("Supplied josn string contains one or more properties", mistake["ErrorMessages"][0].Value<string>());
+            AssertError(invalid, "No tag registration found for TagName: unknown that AppliesToEntity: Person in tenant: tenant1. Are you missing tag validator entry in collection TagValidators?");
         }
 
         [Fact]
@@ -142,6 +144,23 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
             }
 
             AssertError(mistake, "Entity Person is not allowed to delete by this request context");
+
+            // A two-way relation: each record is walked once.
+            var cyclePersonId = await this.service.InsertPersonAsync(new { Name = "Cycle" });
+            var cycleFileId = await this.InsertFileAsync();
+            var toFile = await this.ConnectAsync("Person", cyclePersonId, "File", cycleFileId, "photo");
+            var toPerson = await this.ConnectAsync("File", cycleFileId, "Person", cyclePersonId, "photo");
+            var cycle = await this.service.CommandAsync("DeepDelete", new
+            {
+                RootEntity = new { EntityName = "Person", ItemId = cyclePersonId },
+                Relations = new[] { new { TagName = "photo", ParentEntityName = "Person", ChildEntityName = "File" }, new { TagName = "photo", ParentEntityName = "File", ChildEntityName = "Person" } }
+            });
+
+            Assert.Equal(0, cycle.Value<int>("StatusCode"));
+            foreach (var (entity, id) in new[] { ("Person", cyclePersonId), ("File", cycleFileId), ("Connection", toFile), ("Connection", toPerson) })
+            {
+                Assert.Empty((await this.service.QueryAsync("GetRowLevelSecurity", new { EntityName = entity, ItemId = id }))["Results"]);
+            }
         }
 
         [Fact]
@@ -175,6 +194,8 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
             var connectionId = await this.ConnectAsync("Person", personId, "Address", addressId, "lives-at", NewId());
             var view = await this.SelectAsync("Person_Name,Address_City", "PersonAddressView", $"Address_City= __eql({city})");
             var unknownChild = await this.service.CommandAsync("Connect", new { ParentEntityName = "Person", ParentEntityID = personId, ChildEntityName = "File", ChildEntityID = "nofile", ItemId = NewId(), Tags = new[] { "photo" } });
+            // Address lists no connectable entities, so it accepts any child.
+            await this.ConnectAsync("Address", addressId, "File", await this.InsertFileAsync(), "photo");
             var disconnected = await this.service.CommandAsync("Disconnect", new { ItemId = connectionId });
             var again = await this.service.CommandAsync("Disconnect", new { ItemId = connectionId });
 

@@ -107,6 +107,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
             Assert.Equal("Pic", expanded["results"][0]["Parent"].Value<string>("Name"));
             Assert.Contains(fileId, expanded["results"].Select(r => r["Child"].Value<string>("ItemId")));
             Assert.Contains("Pic", expanded["results"].Select(r => r["Child"].Value<string>("Person_Name")));
+            Assert.DoesNotContain("Oslo", expanded["results"].Select(r => r["Child"].Value<string>("City")));
             Assert.Equal(0, stranger.Value<int>("totalRecordCount"));
             Assert.Equal("Property Colour is not defined", ErrorOf(mistake));
         }
@@ -146,9 +147,15 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
             var average = await this.service.QueryAsync("GetAverage", new { EntityName = "Person", GroupByFieldName = "City", DistinctPropertyName = "Age", FilterQuery = filter });
             var sumMistake = await this.service.QueryAsync("GetAggregateSum", new { EntityName = "Person", GroupByFieldName = "City", AggregateFieldName = "Name", PageLimit = 10 });
             var averageMistake = await this.service.QueryAsync("GetAverage", new { EntityName = "Person", GroupByFieldName = "City", DistinctPropertyName = "Name" });
+            var ungrouped = await this.service.QueryAsync("GetAggregateSum", new { EntityName = "Person", AggregateFieldName = "Age", PageLimit = 10, FilterQuery = filter });
+            var byAge = await this.service.QueryAsync("GetAggregateSum", new { EntityName = "Person", GroupByFieldName = "Age", AggregateFieldName = "Age", PageLimit = 2, PageNumber = 1, FilterQuery = filter });
 
             Assert.Equal(120, sum["Results"].Single().Value<int>("Sum"));
             Assert.Equal(city, sum["Results"].Single().Value<string>("Value"));
+            Assert.Equal(1, ungrouped.Value<int>("TotalCount"));
+            Assert.Equal(120, ungrouped["Results"].Single().Value<int>("Sum"));
+            Assert.Equal(3, byAge.Value<int>("TotalCount"));
+            Assert.Equal("50", byAge["Results"].Single().Value<string>("Value"));
             Assert.Equal(40, average["Data"].Single().Value<int>("Count"));
             Assert.Equal("Aggregate field named Name must be a numeric type", ErrorOf(sumMistake));
             Assert.Equal("property is invalid type", ErrorOf(averageMistake));
@@ -189,11 +196,13 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
             var filter = $"select<Name> from<Person> where<City= __eql({city})>";
 
             var distinct = await this.service.QueryAsync("GetDistinct", new { EntityName = "Person", DistinctPropertyName = "Name", FilterQuery = filter });
+            var descending = await this.service.QueryAsync("GetDistinct", new { EntityName = "Person", DistinctPropertyName = "Name", SortOrder = 1, FilterQuery = filter });
             var counted = await this.service.QueryAsync("GetDistinctCount", new { EntityName = "Person", GroupByFieldName = "Name", PageLimit = 2, PageNumber = 0, FilterQuery = filter });
             var distinctMistake = await this.service.QueryAsync("GetDistinct", new { EntityName = "Person", DistinctPropertyName = "Colour" });
             var countMistake = await this.service.QueryAsync("GetDistinctCount", new { EntityName = "Person", GroupByFieldName = "Colour", PageLimit = 2 });
 
             Assert.Equal(new[] { ("Ann", 2), ("Bob", 1), ("Cid", 1) }, distinct["results"].Select(r => (r.Value<string>("_id"), r.Value<int>("count"))));
+            Assert.Equal(new[] { "Cid", "Bob", "Ann" }, descending["results"].Select(r => r.Value<string>("_id")));
             Assert.Equal(3, counted.Value<int>("totalRecordCount"));
             Assert.Equal(2, counted["data"].Count());
             Assert.Equal(2, counted["data"].Single(d => d.Value<string>("Value") == "Ann").Value<int>("Count"));

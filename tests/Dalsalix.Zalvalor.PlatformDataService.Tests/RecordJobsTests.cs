@@ -45,6 +45,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
         [InlineData("Person", "{\"ItemId\":\"x-2\",\"Language\":\"EN\",\"Tags\":[\"person\"]}", "guest", "You are not allowed write in entity: Person")]
         [InlineData("Person", "{\"ItemId\":\"x-3\",\"Language\":\"EN\",\"Tags\":[\"per$on\"]}", "admin", "One ore more invalid character found in tag some of your tag names.Use only alphaneumaric English letters.")]
         [InlineData("Person", "{\"ItemId\":\"x-4\",\"Language\":\"EN\",\"Tags\":[\"unknown\"]}", "admin", "No tag registration found for TagName: unknown that AppliesToEntity: Person in tenant: tenant1. Are you missing tag validator entry in collection TagValidators?")]
+        [InlineData("Person", "{\"ItemId\":\"x-5\",\"Language\":\"EN\",\"Tags\":[\"vip\"]}", "admin", "No tag validator instance of type:  found for TagName: vip that AppliesToEntity: Person in tenant: tenant1.")]
         public async Task Insert_refuses_a_mistake_with_its_message(string entityName, string json, string roles, string message)
         {
             await this.service.CommandAsync("Insert", new { EntityName = "Person", JsonString = "{\"ItemId\":\"dup-1\",\"Name\":\"A\",\"Language\":\"EN\",\"Tags\":[\"person\"]}" });
@@ -95,6 +96,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
         [Theory]
         [InlineData("{\"ItemId\":\"upd-1\",\"Colour\":\"red\"}", "u1", "Supplied josn string contains one or more properties which is not defined by the primary entity.Found = [\"Colour\"]")]
         [InlineData("{\"ItemId\":\"upd-1\",\"Name\":\"B\"}", "u2", "Item doesn't exist or you don't have enough permission")]
+        [InlineData("{\"ItemId\":\"upd-none\",\"Name\":\"B\"}", "u1", "Item doesn't exist or you don't have enough permission")]
         public async Task Update_refuses_a_mistake_with_its_message(string json, string userId, string message)
         {
             await this.service.CommandAsync("Insert", new { EntityName = "Person", JsonString = "{\"ItemId\":\"upd-1\",\"Name\":\"A\",\"Language\":\"EN\",\"Tags\":[\"person\"]}" });

@@ -35,7 +35,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
 
             var mongoPort = FreePort();
             var seed = Path.Combine(Path.GetTempPath(), $"seed-{mongoPort}.json");
-            File.WriteAllText(seed, File.ReadAllText(Path.Combine(root, "example", "seed.json")).Replace("127.0.0.1:27017", $"127.0.0.1:{mongoPort}"));
+            var seedJson = JObject.Parse(File.ReadAllText(Path.Combine(root, "example", "seed.json")).Replace("127.0.0.1:27017", $"127.0.0.1:{mongoPort}"));
+            // A required tag whose validator type does not exist.
+            ((JArray)seedJson["tenant1"]["TagValidators"]).Add(new JObject { ["_id"] = "vip", ["TagName"] = "vip", ["AppliesToEntity"] = "Person", ["ValidatorType"] = "NoSuchValidator", ["ValidationRequire"] = true });
+            File.WriteAllText(seed, seedJson.ToString());
             this.mongod = Process.Start(new ProcessStartInfo("node", $"server.js {mongoPort} \"{seed}\"")
             {
                 WorkingDirectory = Path.Combine(root, "stubs", "mongod"),
