@@ -785,7 +785,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                     else
                     {
                         var fields = PrepeareFields(query.ParentEntityFields, parentUserReadableFields);
-                        var projectDoc = BuildProjectDocument(fields);
+                        var projectDoc = BuildProjectDocument(fields.Union(new[] { "_id" }).ToArray());
                         childQueryResult = parentCollection.Find(childFilter & finalSecurityFilter).Project(projectDoc);
                     }
                 }
@@ -804,7 +804,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                     else
                     {
                         var fields = PrepeareFields(query.ChildEntityFields, childUserReadableFields);
-                        var projectDoc = BuildProjectDocument(fields);
+                        var projectDoc = BuildProjectDocument(fields.Union(new[] { "_id" }).ToArray());
                         parentQueryResult = childCollection.Find(parentFilter & finalSecurityFilter).Project(projectDoc);
                     }
                 }
@@ -977,7 +977,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                     else
                     {
                         var fields = PrepeareFields(query.ParentEntityFields, parentUserReadableFields);
-                        var projectDoc = BuildProjectDocument(fields);
+                        var projectDoc = BuildProjectDocument(fields.Union(new[] { "_id" }).ToArray());
                         parentQueryResult = parentCollection.Find(parentFilter & finalSecurityFilter).Project(projectDoc);
                     }
                 }
@@ -996,7 +996,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                     else
                     {
                         var fields = PrepeareFields(query.ChildEntityFields, childUserReadableFields);
-                        var projectDoc = BuildProjectDocument(fields);
+                        var projectDoc = BuildProjectDocument(fields.Union(new[] { "_id" }).ToArray());
                         childQueryResult = childCollection.Find(childFilter & finalSecurityFilter).Project(projectDoc);
                     }
                 }
@@ -1162,7 +1162,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                     else
                     {
                         var fields = PrepeareFields(query.ParentEntityFields, parentUserReadableFields);
-                        var projectDoc = BuildProjectDocument(fields);
+                        var projectDoc = BuildProjectDocument(fields.Union(new[] { "_id" }).ToArray());
                         parentQueryResult = parentCollection.Find(parentFilter & finalSecurityFilter).Project(projectDoc);
                     }
                 }
@@ -1182,7 +1182,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                     else
                     {
                         var fields = PrepeareFields(query.ChildEntityFields, childUserReadableFields);
-                        var projectDoc = BuildProjectDocument(fields);
+                        var projectDoc = BuildProjectDocument(fields.Union(new[] { "_id" }).ToArray());
                         childQueryResult = childCollection.Find(childFilter & finalSecurityFilter).Project(projectDoc);
                     }
                 }

@@ -99,7 +99,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
             var filters = new[] { new { PropertyName = "ParentEntityID", Value = personId } };
 
             var plain = await this.service.QueryAsync("GetConnections", new { DataFilters = filters });
-            var expanded = await this.service.QueryAsync("GetConnections", new { DataFilters = filters, ExpandParent = true, ParentEntityFields = new[] { "Name" }, ExpandChild = true, ChildEntityFields = new[] { "ItemId", "Person_Name" } });
+            var expanded = await this.service.QueryAsync("GetConnections", new { DataFilters = filters, ExpandParent = true, ParentEntityFields = new[] { "Name" }, ExpandChild = true, ChildEntityFields = new[] { "Person_Name" } });
             var stranger = await this.service.QueryAsync("GetConnections", new { DataFilters = filters }, "u9", "appuser");
             var mistake = await this.service.QueryAsync("GetConnections", new { DataFilters = new[] { new { PropertyName = "Colour", Value = "red" } } });
 
@@ -108,6 +108,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
             Assert.Contains(fileId, expanded["results"].Select(r => r["Child"].Value<string>("ItemId")));
             Assert.Contains("Pic", expanded["results"].Select(r => r["Child"].Value<string>("Person_Name")));
             Assert.DoesNotContain("Oslo", expanded["results"].Select(r => r["Child"].Value<string>("City")));
+            Assert.All(expanded["results"], r => Assert.Null(r["Child"].Value<JArray>("IdsAllowedToRead")));
             Assert.Equal(0, stranger.Value<int>("totalRecordCount"));
             Assert.Equal("Property Colour is not defined", ErrorOf(mistake));
         }
