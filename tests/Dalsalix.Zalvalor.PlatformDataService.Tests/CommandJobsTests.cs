@@ -136,15 +136,6 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
                 Relations = new[] { new { TagName = "photo", ParentEntityName = "Person", ChildEntityName = "File" } }
             });
             var mistake = await this.service.CommandAsync("DeepDelete", new { RootEntity = new { EntityName = "Person", ItemId = NewId() }, Relations = new object[0] });
-
-            Assert.Equal(0, reply.Value<int>("StatusCode"));
-            foreach (var (entity, id) in new[] { ("Person", personId), ("File", fileId), ("Connection", connectionId) })
-            {
-                Assert.Empty((await this.service.QueryAsync("GetRowLevelSecurity", new { EntityName = entity, ItemId = id }))["Results"]);
-            }
-
-            AssertError(mistake, "Entity Person is not allowed to delete by this request context");
-
             // A two-way relation: each record is walked once.
             var cyclePersonId = await this.service.InsertPersonAsync(new { Name = "Cycle" });
             var cycleFileId = await this.InsertFileAsync();
@@ -156,11 +147,14 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Tests
                 Relations = new[] { new { TagName = "photo", ParentEntityName = "Person", ChildEntityName = "File" }, new { TagName = "photo", ParentEntityName = "File", ChildEntityName = "Person" } }
             });
 
+            Assert.Equal(0, reply.Value<int>("StatusCode"));
             Assert.Equal(0, cycle.Value<int>("StatusCode"));
-            foreach (var (entity, id) in new[] { ("Person", cyclePersonId), ("File", cycleFileId), ("Connection", toFile), ("Connection", toPerson) })
+            foreach (var (entity, id) in new[] { ("Person", personId), ("File", fileId), ("Connection", connectionId), ("Person", cyclePersonId), ("File", cycleFileId), ("Connection", toFile), ("Connection", toPerson) })
             {
                 Assert.Empty((await this.service.QueryAsync("GetRowLevelSecurity", new { EntityName = entity, ItemId = id }))["Results"]);
             }
+
+            AssertError(mistake, "Entity Person is not allowed to delete by this request context");
         }
 
         [Fact]
