@@ -53,8 +53,8 @@ namespace Dalsalix.Zalvalor.PlatformDataService.EventHandlers{
             var updates = GetUpdatesForImpactedChildEntities(securityContext.TenantId, @event, sourceToChildConnections);
 
             //apply updates
-            var noOfRecourdCHanged = await eventRepository.ApplyUpdatesToChildEntitiesAsync(updates);
-            logger.LogInformation($"{noOfRecourdCHanged} record(s) has been changed for EntityUpdated event for entity Name {@event.SourceEntityName}, id: {@event.SourceEntityId} of tenant {securityContext.TenantId} with updates below:\r\n{@event.PrintUpdates()}");
+            var noOfRecordsChanged = await eventRepository.ApplyUpdatesToChildEntitiesAsync(updates);
+            logger.LogInformation($"{noOfRecordsChanged} record(s) has been changed for EntityUpdated event for entity Name {@event.SourceEntityName}, id: {@event.SourceEntityId} of tenant {securityContext.TenantId} with updates below:\r\n{@event.PrintUpdates()}");
             return new CommandResponse();
         }
 
@@ -67,9 +67,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.EventHandlers{
         {
             foreach (var connection in sourceToChildConnections)
             {
-                var anySetting = eventRepository.GetEntityChangeTrackingSettings(tenantId, connection.ParentEntityName,  connection.ChildEntityName);
+                var settings = eventRepository.GetEntityChangeTrackingSettings(tenantId, connection.ParentEntityName,  connection.ChildEntityName);
                 List<KeyValuePair<string, object>> changesToBeApplied = new List<KeyValuePair<string, object>>();
-                foreach (var setting in anySetting)
+                foreach (var setting in settings)
                 {
                     //NOTE: if update contains the property name defined in the setting
                     if (@event.AfterUpdate.ContainsKey(setting.ParentEntityPropertyName))
