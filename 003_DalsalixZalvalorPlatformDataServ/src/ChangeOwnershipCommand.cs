@@ -46,9 +46,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Commands
             // The parent match here is ordinal and case-sensitive, while the self-reference check
             // ignores case, so "org" does not match a parent tag of "Org"; a null ParentTag or
             // ChildTag throws.
-            return ownershipNodes.Where(ownershipTag => ownershipTag.ParentTag.Equals(parent) && 
-            !ownershipTag.ChildTag.Equals(ownershipTag.ParentTag,
-                                                                                StringComparison.InvariantCultureIgnoreCase)).Select(ownershipTag => ownershipTag.ChildTag);
+            return ownershipNodes.Where(ownershipNode => ownershipNode.ParentTag.Equals(parent) && 
+            !ownershipNode.ChildTag.Equals(ownershipNode.ParentTag,
+                                                                                StringComparison.InvariantCultureIgnoreCase)).Select(ownershipNode => ownershipNode.ChildTag);
         }
     }
 }
