@@ -108,20 +108,20 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Queries
             var stringBuilder = (!(values.Count() == 1)) ? GetOperator(propertyName) : new StringBuilder(" __eql");
             stringBuilder.Append("(");
             var length = 0;
-            foreach (var value3 in values)
+            foreach (var value in values)
             {
                 if (length != 0)
                 {
                     stringBuilder.Append(",");
                 }
 
-                if (value3.FilterType == FilterType.Simple)
+                if (value.FilterType == FilterType.Simple)
                 {
-                    stringBuilder.Append(string.IsNullOrWhiteSpace(value3.Value) ? string.Empty : value3.Value);
+                    stringBuilder.Append(string.IsNullOrWhiteSpace(value.Value) ? string.Empty : value.Value);
                 }
                 else
                 {
-                    var query = JsonConvert.DeserializeObject<GetFilteredComplexQuery>(value3.Value);
+                    var query = JsonConvert.DeserializeObject<GetFilteredComplexQuery>(value.Value);
                     var sql = ConvertGetFilteredComplexQueryToSql(query);
                     stringBuilder.Append($"{{{sql}}}");
                 }
