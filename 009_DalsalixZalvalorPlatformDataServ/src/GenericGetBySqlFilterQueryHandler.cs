@@ -69,7 +69,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
                 {
                     ErrorMessages = new[]
                     {
-                        string.Format(format: "There is no row-level security configuration for entity {0} in UserReadableDatas collection", arg0: parsedSqlQuery.EntityName)
+                        string.Format("There is no row-level security configuration for entity {0} in UserReadableDatas collection", parsedSqlQuery.EntityName)
                     }
                 };
 
@@ -82,7 +82,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
                 {
                     ErrorMessages = new[]
                     {
-                        string.Format(format: "Fields [{0}] in the select list are invalid", arg0: string.Join(", ", invalidFields))
+                        string.Format("Fields [{0}] in the select list are invalid", string.Join(", ", invalidFields))
                     }
                 };
 

@@ -74,8 +74,6 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
 
                 if (!parseResult)
                     return new StringResult(new ValidationResult(new ValidationFailure[] { new ValidationFailure("Query Persing Error", parseErrorMessage) }));
-                else
-                    parsedSqlQuery = null;
             }
 
             aggregatePipeline.SetFilters(sqlFilter);

@@ -78,14 +78,14 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
             }
             // SingleOrDefault throws if two data items share the exact name, so item names must be
             // unique within a definition.
-            var fieldIfNo = entityDefination.DataItems.SingleOrDefault(x => x.DataItemName.Equals(query.DistinctPropertyName));
-            if (fieldIfNo==null)
+            var dataItem = entityDefination.DataItems.SingleOrDefault(x => x.DataItemName.Equals(query.DistinctPropertyName));
+            if (dataItem==null)
             {
                 return new StringResult(query.DistinctPropertyName, "property is not exist");
             }
             // Only the listed type names count as numeric. Decimal must be written
             // "System.Decimal", while the other types are matched by short name.
-            if (!IsNumeric(fieldIfNo.DataType))
+            if (!IsNumeric(dataItem.DataType))
             {
                 return new StringResult(query.DistinctPropertyName, "property is invalid type");
             }
@@ -182,13 +182,13 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
 
 
         /// <summary>
-        /// The match is exact and case-sensitive, and DataType must not be null.
+        /// The match is exact and case-sensitive, and dataType must not be null.
         /// </summary>
-        private bool IsNumeric(string DataType)
+        private bool IsNumeric(string dataType)
         {
-            return DataType.Equals("System.Decimal") || DataType.Equals("Double") || DataType.Equals("Single") ||
-                   DataType.Equals("Int32") || DataType.Equals("UInt32") || DataType.Equals("Int64") ||
-                   DataType.Equals("UInt64") || DataType.Equals("Int16") || DataType.Equals("UInt16");
+            return dataType.Equals("System.Decimal") || dataType.Equals("Double") || dataType.Equals("Single") ||
+                   dataType.Equals("Int32") || dataType.Equals("UInt32") || dataType.Equals("Int64") ||
+                   dataType.Equals("UInt64") || dataType.Equals("Int16") || dataType.Equals("UInt16");
         }
 
         /// <summary>

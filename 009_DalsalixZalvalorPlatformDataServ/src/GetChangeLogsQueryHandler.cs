@@ -16,12 +16,12 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
     {
         #region Constructor
 
-        private readonly IQueryRepository dataQueryRepositry;
+        private readonly IQueryRepository queryRepository;
         private readonly ISecurityContextProvider securityContextProvider;
 
-        public GetChangeLogsQueryHandler(IQueryRepository dataQueryRepositry, ISecurityContextProvider securityContextProvider)
+        public GetChangeLogsQueryHandler(IQueryRepository queryRepository, ISecurityContextProvider securityContextProvider)
         {
-            this.dataQueryRepositry = dataQueryRepositry;
+            this.queryRepository = queryRepository;
             this.securityContextProvider = securityContextProvider;
         }
 
@@ -68,7 +68,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
 
             // PageSize and PageNumber are forwarded without a cap here, unlike the 100-row cap in
             // the other handlers.
-            return dataQueryRepositry.GetChangeLogs(query.EntityName, query.ChangeTypes, query.EntityId, securityContext.UserId, securityContext.Roles.ToArray(), query.PageSize, query.PageNumber);
+            return queryRepository.GetChangeLogs(query.EntityName, query.ChangeTypes, query.EntityId, securityContext.UserId, securityContext.Roles.ToArray(), query.PageSize, query.PageNumber);
         }
 
         /// <summary>

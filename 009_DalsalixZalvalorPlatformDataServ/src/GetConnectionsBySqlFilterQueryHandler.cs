@@ -16,14 +16,14 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
     {
         #region Constructor
 
-        private readonly IQueryRepository dataQueryRepositry;
+        private readonly IQueryRepository queryRepository;
         private readonly IPrimaryEntityCache primaryEntityCache;
         private readonly ISecurityContextProvider securityContextProvider;
 
-        public GetConnectionsBySqlFilterQueryHandler(IQueryRepository dataQueryRepositry,
+        public GetConnectionsBySqlFilterQueryHandler(IQueryRepository queryRepository,
             IPrimaryEntityCache primaryEntityCache, ISecurityContextProvider securityContextProvider)
         {
-            this.dataQueryRepositry = dataQueryRepositry;
+            this.queryRepository = queryRepository;
             this.primaryEntityCache = primaryEntityCache;
             this.securityContextProvider = securityContextProvider;
         }
@@ -49,7 +49,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
             if (!FilterBuilder.TrySQLParsedFilterBuild(typeof(Connection), parsedSqlQuery, out parseError, out var filter))
                 return new StringResult(new { Item1 = 1, Item2 = new[] { parseError } });
 
-            return new StringResult(await this.dataQueryRepositry.GetConnectionsBySqlFilter(query, parsedSqlQuery, filter,
+            return new StringResult(await this.queryRepository.GetConnectionsBySqlFilter(query, parsedSqlQuery, filter,
                     query.RowLevelSecurityDataFilters));
         }
 

@@ -26,9 +26,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
 
         public async Task<object> HandleAsync(GetResourceQuery query)
         {
-            var usercontext = this.securityContextProvider.GetSecurityContext();
+            var securityContext = this.securityContextProvider.GetSecurityContext();
 
-            var fileUri = await this.queryRepository.GetFileResolvingConnectionAsync(query.EntityName, query.ItemId, query.Tag, usercontext.UserId, usercontext.Roles.ToArray());
+            var fileUri = await this.queryRepository.GetFileResolvingConnectionAsync(query.EntityName, query.ItemId, query.Tag, securityContext.UserId, securityContext.Roles.ToArray());
 
             if (string.IsNullOrWhiteSpace(fileUri))
             {

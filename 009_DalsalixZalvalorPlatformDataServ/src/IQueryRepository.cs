@@ -23,10 +23,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.QueryHandlers
         object GetResultsBySqlFilter(Type type, ParsedSQLQuery query);
 
         /// <summary>
-        /// totalRecoreCount reports the count of all matching records, separate from the returned
+        /// totalRecordCount reports the count of all matching records, separate from the returned
         /// sequence.
         /// </summary>
-        IEnumerable<T> GetResultsBySqlFilter<T>(FilterDefinition<BsonDocument> filter, ParsedSQLQuery query, out long totalRecoreCount);
+        IEnumerable<T> GetResultsBySqlFilter<T>(FilterDefinition<BsonDocument> filter, ParsedSQLQuery query, out long totalRecordCount);
 
         Task<string> GetFullTextSearched(Type type, PrimaryEntityDefination primaryEntityDefination, FullTextSearchQuery query, ParsedSQLQuery parsedSqlQuery);
 
