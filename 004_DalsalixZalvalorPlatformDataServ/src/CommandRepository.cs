@@ -58,9 +58,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
         /// <summary>
         /// Insert and don't check duplicate entity
         /// </summary>
-        public Task Insert(string entity, object primaryEntity)
+        public Task Insert(string entityName, object primaryEntity)
         {
-            IMongoCollection<BsonDocument> entityCollection = mongodbDataContextProvider.GetTenantDataContext().GetCollection(entity);
+            IMongoCollection<BsonDocument> entityCollection = mongodbDataContextProvider.GetTenantDataContext().GetCollection(entityName);
             return entityCollection.InsertOneAsync(primaryEntity.ToBsonDocument());
         }
 
@@ -115,10 +115,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             return connectionCollection.InsertOneAsync(connection);
         }
 
-        public Task Update(string entity, object primaryEntity)
+        public Task Update(string entityName, object primaryEntity)
         {
             FilterDefinition<BsonDocument> replaceFilter = DataHelpers.CreateDocumentIDFilter(primaryEntity);
-            return mongodbDataContextProvider.GetTenantDataContext().GetCollection(entity)
+            return mongodbDataContextProvider.GetTenantDataContext().GetCollection(entityName)
                 .ReplaceOneAsync(replaceFilter, primaryEntity.ToBsonDocument());
         }
 
@@ -138,10 +138,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
 
         public async Task DeleteByFilter(string entityName, PrimaryEntityDefination primaryEntityDefination, DataFilter[] filters)
         {
-            var whereClause = string.Empty;
+            var errorMessage = string.Empty;
             // Filters that fail to build delete nothing; a built filter can match and remove many
             // documents at once.
-            if (FilterBuilder.TryBuildFilter(filters, primaryEntityDefination.DataItems, out whereClause, out FilterDefinition<BsonDocument> filter))
+            if (FilterBuilder.TryBuildFilter(filters, primaryEntityDefination.DataItems, out errorMessage, out FilterDefinition<BsonDocument> filter))
             {
                 IMongoCollection<BsonDocument> entityCollection = mongodbDataContextProvider.GetTenantDataContext().GetCollection(entityName);
                 await entityCollection.DeleteManyAsync(filter);
@@ -223,11 +223,11 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             return collection.DeleteOneAsync(filter);
         }
 
-        public List<Entity> GetAllByIdList(string entityName, List<string> Ids)
+        public List<Entity> GetAllByIdList(string entityName, List<string> ids)
         {
             IMongoCollection<Entity> entityCollection = mongodbDataContextProvider.GetTenantDataContext().GetCollection<Entity>(entityName);
             FilterDefinition<Entity> filter = new FilterDefinitionBuilder<Entity>()
-                        .In(x => x.ItemId, Ids) &
+                        .In(x => x.ItemId, ids) &
                         Builders<Entity>.Filter.In("IsMarkedToDelete", new object[] { false, null });
             return entityCollection.Find(filter).ToList();
         }
@@ -281,10 +281,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             // Updates are applied to in-memory copies only; nothing is written back. The
             // collection name is the bare type name.
             return mongodbDataContextProvider.GetTenantDataContext().GetCollection(entityType.Name).Find(updateFilter)
-                .ToEnumerable().Select(e => DeserializeAnApplyUpdates(entityType, updates, e));
+                .ToEnumerable().Select(e => DeserializeAndApplyUpdates(entityType, updates, e));
         }
 
-        private static EntityBase DeserializeAnApplyUpdates(Type entityType, Dictionary<string, object> updates,
+        private static EntityBase DeserializeAndApplyUpdates(Type entityType, Dictionary<string, object> updates,
             BsonDocument document)
         {
             object entity = BsonSerializer.Deserialize(document, entityType);
@@ -323,7 +323,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             // any input.
             foreach (DenormalizedViewConfig denormalizedViewConfig in denormalizedViewConfigs)
             {
-                var dvEntityNames = denormalizedViewConfig.DenormalizedViewEntities.Select(dve => dve.EntityName);
+                var dvEntityNames = denormalizedViewConfig.DenormalizedViewEntities.Select(viewEntity => viewEntity.EntityName);
 
                 var allMatch = true;
                 foreach (string dvEntityName in dvEntityNames)
@@ -423,9 +423,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
 
             IMongoCollection<BsonDocument> collection = mongodbDataContextProvider.GetTenantDataContext().GetCollection(entityName);
             FilterDefinition<BsonDocument> filter = Builders<BsonDocument>.Filter.Eq("_id", itemId);
-            BsonDocument staticData = collection.Find(filter).SingleOrDefault();
+            BsonDocument document = collection.Find(filter).SingleOrDefault();
 
-            return staticData == null ? null : BsonSerializer.Deserialize(staticData, entityType);
+            return document == null ? null : BsonSerializer.Deserialize(document, entityType);
         }
 
         public Task SaveChangeLogsAsync(IEnumerable<ChangeLogs> changeLogs)

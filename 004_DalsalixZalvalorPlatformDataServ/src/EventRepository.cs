@@ -96,8 +96,8 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
         public IEnumerable<string> GetChildEntityNamesForParentEntity(string tenantId, string parentEntityName)
         {
             return entityChangeTrackingSettings
-                .Where(ects => ects.TenantId == tenantId && ects.ParentEntityName == parentEntityName)
-                .Select(ects => ects.ChildEntityName).Distinct();
+                .Where(setting => setting.TenantId == tenantId && setting.ParentEntityName == parentEntityName)
+                .Select(setting => setting.ChildEntityName).Distinct();
         }
 
         /// <summary>
@@ -126,14 +126,14 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             string childEntityName)
         {
             return entityChangeTrackingSettings
-                .Where(ects => ects.TenantId == tenantId &&
-                               ects.ParentEntityName == parentEntityName &&
-                               ects.ChildEntityName == childEntityName)
-                .Select(ects => new ChangeTrackingSetting
+                .Where(setting => setting.TenantId == tenantId &&
+                               setting.ParentEntityName == parentEntityName &&
+                               setting.ChildEntityName == childEntityName)
+                .Select(setting => new ChangeTrackingSetting
                 {
-                    ChildEntityPropertyName = ects.ChildPropertyName,
-                    ParentEntityPropertyName = ects.ParentPropertyName,
-                    Filters = ects.Filters
+                    ChildEntityPropertyName = setting.ChildPropertyName,
+                    ParentEntityPropertyName = setting.ParentPropertyName,
+                    Filters = setting.Filters
                 });
         }
     }

@@ -17,7 +17,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
         /// <summary>
         /// Keys are lower-cased tenant ItemIds, so lookups ignore case.
         /// </summary>
-        private readonly IDictionary<string, IMongoDatabase> mongoDatabaseBases =
+        private readonly IDictionary<string, IMongoDatabase> mongoDatabases =
             new SortedDictionary<string, IMongoDatabase>();
 
         public MongodbDataContextProvider(ITenants tenants,
@@ -33,14 +33,14 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
 
                 // Add throws on duplicates, so two tenants whose ItemIds differ only in case stop
                 // construction.
-                mongoDatabaseBases.Add(tenant.ItemId.ToLower(), mongoDatabase);
+                mongoDatabases.Add(tenant.ItemId.ToLower(), mongoDatabase);
             }
         }
 
         public IMongoDatabase GetTenantDataContext(string tenantId)
         {
             // Throws KeyNotFoundException for an unregistered tenant id.
-            return mongoDatabaseBases[tenantId.ToLower()];
+            return mongoDatabases[tenantId.ToLower()];
         }
 
         /// <summary>

@@ -333,7 +333,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
         /// With no requested fields, the caller gets every field it may read. Otherwise only
         /// requested fields that are also readable are kept, and duplicates collapse.
         /// </summary>
-        private string[] PrepeareFields(string[] fields, string[] userReadableData)
+        private string[] PrepareFields(string[] fields, string[] userReadableData)
         {
             if (fields == null || !fields.Any())
             {
@@ -354,7 +354,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             var collection = mongodbDataContextProvider.GetTenantDataContext().GetCollection(query.EntityName);
 
             var userReadableData = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(query.EntityName);
-            var fields = PrepeareFields(parsedSqlQuery.Fields, userReadableData);
+            var fields = PrepareFields(parsedSqlQuery.Fields, userReadableData);
             var projection = BuildProjectDocument(fields);
             // Adds the text-match relevance under "score" so that it can be returned and sorted
             // on.
@@ -381,14 +381,14 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
 
             // For a find, MongoDB applies skip before limit no matter in which order the builder
             // calls appear.
-            var users = collection.Find(convertedFilter)
+            var documents = collection.Find(convertedFilter)
                 .Sort(sortDefinition)
                 .Limit(parsedSqlQuery.PageLimit)
                 .Skip(skipNumber)
                 .Project(projection)
                 .ToEnumerable()
                 .Select(bd => bd.ToDictionary().ToArray());
-            return DynamicQueryResponseBuilder.CreateJsonResponse(totalRecordCount, users);
+            return DynamicQueryResponseBuilder.CreateJsonResponse(totalRecordCount, documents);
         }
 
         /// <summary>
@@ -401,7 +401,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             var collection = mongodbDataContextProvider.GetTenantDataContext().GetCollection(query.EntityName);
 
             var userReadableData = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(query.EntityName);
-            var fields = PrepeareFields(parsedSqlQuery.Fields, userReadableData);
+            var fields = PrepareFields(parsedSqlQuery.Fields, userReadableData);
             var projection = BuildProjectDocument(fields);
             projection.AddRange(new BsonDocument("score", new BsonDocument("$meta", "textScore")));
 
@@ -421,14 +421,14 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
 
             var sortDefinition = BuildSortForFullText(parsedSqlQuery.SortBy);
 
-            var users = collection.Find(convertedFilter)
+            var documents = collection.Find(convertedFilter)
                 .Sort(sortDefinition)
                 .Limit(parsedSqlQuery.PageLimit)
                 .Skip(skipNumber)
                 .Project(projection)
                 .ToEnumerable()
                 .Select(bd => bd.ToDictionary().ToArray());
-            return DynamicQueryResponseBuilder.CreateJsonResponse(totalRecordCount, users);
+            return DynamicQueryResponseBuilder.CreateJsonResponse(totalRecordCount, documents);
         }
 
         private SortDefinition<BsonDocument> BuildSortForFullText(SortObjects[] sortBy)
@@ -524,9 +524,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
         /// </summary>
         private BsonDocument PrepareLeaf(string propName, string value)
         {
-            var result = false;
-
-            result = int.TryParse(value, out var number);
+            var result = int.TryParse(value, out var number);
 
             var arr = value.Split(new[] { "," },
                 StringSplitOptions.RemoveEmptyEntries);
@@ -595,11 +593,11 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                 return string.Empty;
             }
 
-            var fileEntityName = connection["ChildEntityID"].AsString;
+            var fileId = connection["ChildEntityID"].AsString;
 
             var fileCollection = mongodbDataContextProvider.GetTenantDataContext().GetCollection("File");
 
-            var fileFilter = Builders<BsonDocument>.Filter.Eq("_id", fileEntityName);
+            var fileFilter = Builders<BsonDocument>.Filter.Eq("_id", fileId);
 
             // _id is unique, so at most one document can match here.
             var file = await fileCollection.Find(fileFilter).SingleOrDefaultAsync();
@@ -652,14 +650,14 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
         public async Task<object> GetConnections(PrimaryEntityDefination primaryEntityDefination, DataFilter[] dataFilters,
             GetConnectionsQuery query, DataFilter[] securityFilters)
         {
-            var fillterError = string.Empty;
-            if (!FilterBuilder.TryBuildFilter(dataFilters, primaryEntityDefination.DataItems, out fillterError,
+            var filterError = string.Empty;
+            if (!FilterBuilder.TryBuildFilter(dataFilters, primaryEntityDefination.DataItems, out filterError,
                 out var connectionFindFilter))
             {
                 return new
                 {
                     errorCode = 1,
-                    errorMessages = new[] { fillterError }
+                    errorMessages = new[] { filterError }
                 };
             }
 
@@ -672,10 +670,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                select new
                {
                    PropertyName = g.Key,
-                   Values = from site in g
+                   Values = from dataFilter in g
                             select new
                             {
-                                Value = site.Value
+                                Value = dataFilter.Value
                             }
                };
 
@@ -705,7 +703,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
 
             // An explicit Skip is added on top of the page offset. For example, page 1 with limit
             // 10 and Skip 5 skips 15.
-            var processedSkipNumer = query.Skip != null ? skipNumber + query.Skip : skipNumber;
+            var processedSkipNumber = query.Skip != null ? skipNumber + query.Skip : skipNumber;
             var totalRecordCount = collection.CountDocuments(connectionFindFilter);
 
             if (query.OnlyCount != null && query.OnlyCount.Value)
@@ -732,7 +730,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             // Lazy sequence. The query runs when the result is enumerated, either by the
             // serializer or by the loop below.
             var deserializedQueryResult = collection.Find(connectionFindFilter).Sort(sortDef).Limit(query.PageLimit)
-                .Skip(processedSkipNumer).Project(excludedField)
+                .Skip(processedSkipNumber).Project(excludedField)
                 .ToEnumerable().Select(bd => BsonSerializer.Deserialize<JustTheConnection>(bd));
 
             if (!query.ExpandParent && !query.ExpandChild)
@@ -750,78 +748,78 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
 
             var idOnlyProjection = Builders<BsonDocument>.Projection.Include("_id");
 
-            foreach (var deserilizedConnection in deserializedQueryResult)
+            foreach (var deserializedConnection in deserializedQueryResult)
             {
-                var childEntityType = primaryEntityCache.GetPrimaryEntityType(deserilizedConnection.ChildEntityName);
+                var childEntityType = primaryEntityCache.GetPrimaryEntityType(deserializedConnection.ChildEntityName);
 
-                var parentEntityType = primaryEntityCache.GetPrimaryEntityType(deserilizedConnection.ParentEntityName);
+                var parentEntityType = primaryEntityCache.GetPrimaryEntityType(deserializedConnection.ParentEntityName);
 
                 var childCollection = mongodbDataContextProvider.GetTenantDataContext()
-                    .GetCollection(deserilizedConnection.ChildEntityName);
+                    .GetCollection(deserializedConnection.ChildEntityName);
 
                 var parentCollection = mongodbDataContextProvider.GetTenantDataContext()
-                    .GetCollection(deserilizedConnection.ParentEntityName);
+                    .GetCollection(deserializedConnection.ParentEntityName);
 
                 // Readable fields are fetched for each connection, because the parent and child
                 // entity types can differ between connections.
-                var childUserReadableFields = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(deserilizedConnection.ChildEntityName);
-                var parentUserReadableFields = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(deserilizedConnection.ParentEntityName);
+                var childUserReadableFields = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(deserializedConnection.ChildEntityName);
+                var parentUserReadableFields = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(deserializedConnection.ParentEntityName);
 
                 var childProjection = PrepareProjection(childUserReadableFields);
                 var parentProjection = PrepareProjection(parentUserReadableFields);
 
 
-                var parentFilter = Builders<BsonDocument>.Filter.Eq("_id", deserilizedConnection.ChildEntityID);
-                var childFilter = Builders<BsonDocument>.Filter.Eq("_id", deserilizedConnection.ParentEntityID);
+                var childFilter = Builders<BsonDocument>.Filter.Eq("_id", deserializedConnection.ChildEntityID);
+                var parentFilter = Builders<BsonDocument>.Filter.Eq("_id", deserializedConnection.ParentEntityID);
 
 
-                IFindFluent<BsonDocument, BsonDocument> childQueryResult;
+                IFindFluent<BsonDocument, BsonDocument> parentQueryResult;
                 if (query.ExpandParent)
                 {
                     if (query.ParentEntityFields == null || !query.ParentEntityFields.Any())
                     {
-                        childQueryResult = parentCollection.Find(childFilter & finalSecurityFilter).Project(parentProjection);
+                        parentQueryResult = parentCollection.Find(parentFilter & finalSecurityFilter).Project(parentProjection);
                     }
                     else
                     {
-                        var fields = PrepeareFields(query.ParentEntityFields, parentUserReadableFields);
+                        var fields = PrepareFields(query.ParentEntityFields, parentUserReadableFields);
                         var projectDoc = BuildProjectDocument(fields.Union(new[] { "_id" }).ToArray());
-                        childQueryResult = parentCollection.Find(childFilter & finalSecurityFilter).Project(projectDoc);
+                        parentQueryResult = parentCollection.Find(parentFilter & finalSecurityFilter).Project(projectDoc);
                     }
                 }
                 else
                 {
-                    childQueryResult = parentCollection.Find(childFilter & finalSecurityFilter).Project(idOnlyProjection);
+                    parentQueryResult = parentCollection.Find(parentFilter & finalSecurityFilter).Project(idOnlyProjection);
                 }
 
-                IFindFluent<BsonDocument, BsonDocument> parentQueryResult;
+                IFindFluent<BsonDocument, BsonDocument> childQueryResult;
                 if (query.ExpandChild)
                 {
                     if (query.ChildEntityFields == null || !query.ChildEntityFields.Any())
                     {
-                        parentQueryResult = childCollection.Find(parentFilter & finalSecurityFilter).Project(childProjection);
+                        childQueryResult = childCollection.Find(childFilter & finalSecurityFilter).Project(childProjection);
                     }
                     else
                     {
-                        var fields = PrepeareFields(query.ChildEntityFields, childUserReadableFields);
+                        var fields = PrepareFields(query.ChildEntityFields, childUserReadableFields);
                         var projectDoc = BuildProjectDocument(fields.Union(new[] { "_id" }).ToArray());
-                        parentQueryResult = childCollection.Find(parentFilter & finalSecurityFilter).Project(projectDoc);
+                        childQueryResult = childCollection.Find(childFilter & finalSecurityFilter).Project(projectDoc);
                     }
                 }
                 else
                 {
-                    parentQueryResult = childCollection.Find(parentFilter & finalSecurityFilter).Project(idOnlyProjection);
+                    childQueryResult = childCollection.Find(childFilter & finalSecurityFilter).Project(idOnlyProjection);
                 }
 
 
                 // SingleOrDefault gives null when the record is missing or hidden by the access
                 // filter. The entry is still added with a null side.
-                var qResult = parentQueryResult.SingleOrDefault();
-                var pResult = childQueryResult.SingleOrDefault();
+                var cResult = childQueryResult.SingleOrDefault();
+                var pResult = parentQueryResult.SingleOrDefault();
 
-                var deserializedchildResult = qResult == null
+                var deserializedchildResult = cResult == null
                     ? null
-                    : BsonSerializer.Deserialize(qResult, childEntityType);
+                    : BsonSerializer.Deserialize(cResult, childEntityType);
                 var deserializedparentResult = pResult == null
                     ? null
                     : BsonSerializer.Deserialize(pResult, parentEntityType);
@@ -840,7 +838,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                     {
                         {"Parent",deserializedparentResult },
                         {"Child",deserializedchildResult },
-                        {"Connection",deserilizedConnection }
+                        {"Connection",deserializedConnection }
                     });
                 }
 
@@ -867,10 +865,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                 select new
                 {
                     PropertyName = g.Key,
-                    Values = from site in g
+                    Values = from dataFilter in g
                              select new
                              {
-                                 Value = site.Value
+                                 Value = dataFilter.Value
                              }
                 };
 
@@ -900,7 +898,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             const int skip = 0;
             var skipNumber = Math.Max(skip, (query.PageNumber * query.PageLimit).Value);
 
-            var processedSkipNumer = query.Skip != null ? skipNumber + query.Skip : skipNumber;
+            var processedSkipNumber = query.Skip != null ? skipNumber + query.Skip : skipNumber;
             var totalRecordCount = collection.CountDocuments(connectionFindFilter);
 
             if (query.OnlyCount != null && query.OnlyCount.Value)
@@ -924,15 +922,15 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                 .Exclude("RolesAllowedToWrite");
 
             var connectionQuery = collection.Find(connectionFindFilter).Sort(sortDef).Limit(query.PageLimit)
-                .Skip(processedSkipNumer).Project(excludedField);
+                .Skip(processedSkipNumber).Project(excludedField);
 
             if (!query.ExpandParent && !query.ExpandChild)
             {
                 // Without expansion, each connection document is deserialized straight into T.
-                var res = connectionQuery.ToEnumerable().Select(bd => BsonSerializer.Deserialize<T>(bd));
+                var results = connectionQuery.ToEnumerable().Select(bd => BsonSerializer.Deserialize<T>(bd));
                 return new GetConnectionsQueryResult<T>
                 {
-                    Results = res,
+                    Results = results,
                     ErrorMessages = new string[] { },
                     TotalRecordCount = totalRecordCount,
                 };
@@ -945,26 +943,26 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
 
             var idOnlyProjection = Builders<BsonDocument>.Projection.Include("_id");
 
-            foreach (var deserilizedConnection in deserializedQueryResult)
+            foreach (var deserializedConnection in deserializedQueryResult)
             {
-                var childEntityType = primaryEntityCache.GetPrimaryEntityType(deserilizedConnection.ChildEntityName);
+                var childEntityType = primaryEntityCache.GetPrimaryEntityType(deserializedConnection.ChildEntityName);
 
-                var parentEntityType = primaryEntityCache.GetPrimaryEntityType(deserilizedConnection.ParentEntityName);
+                var parentEntityType = primaryEntityCache.GetPrimaryEntityType(deserializedConnection.ParentEntityName);
 
                 var childCollection = mongodbDataContextProvider.GetTenantDataContext()
-                    .GetCollection(deserilizedConnection.ChildEntityName);
+                    .GetCollection(deserializedConnection.ChildEntityName);
 
                 var parentCollection = mongodbDataContextProvider.GetTenantDataContext()
-                    .GetCollection(deserilizedConnection.ParentEntityName);
+                    .GetCollection(deserializedConnection.ParentEntityName);
 
-                var childUserReadableFields = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(deserilizedConnection.ChildEntityName);
-                var parentUserReadableFields = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(deserilizedConnection.ParentEntityName);
+                var childUserReadableFields = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(deserializedConnection.ChildEntityName);
+                var parentUserReadableFields = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(deserializedConnection.ParentEntityName);
 
                 var childProjection = PrepareProjection(childUserReadableFields);
                 var parentProjection = PrepareProjection(parentUserReadableFields);
 
-                var childFilter = Builders<BsonDocument>.Filter.Eq("_id", deserilizedConnection.ChildEntityID);
-                var parentFilter = Builders<BsonDocument>.Filter.Eq("_id", deserilizedConnection.ParentEntityID);
+                var childFilter = Builders<BsonDocument>.Filter.Eq("_id", deserializedConnection.ChildEntityID);
+                var parentFilter = Builders<BsonDocument>.Filter.Eq("_id", deserializedConnection.ParentEntityID);
 
 
                 IFindFluent<BsonDocument, BsonDocument> parentQueryResult;
@@ -976,7 +974,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                     }
                     else
                     {
-                        var fields = PrepeareFields(query.ParentEntityFields, parentUserReadableFields);
+                        var fields = PrepareFields(query.ParentEntityFields, parentUserReadableFields);
                         var projectDoc = BuildProjectDocument(fields.Union(new[] { "_id" }).ToArray());
                         parentQueryResult = parentCollection.Find(parentFilter & finalSecurityFilter).Project(projectDoc);
                     }
@@ -995,7 +993,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                     }
                     else
                     {
-                        var fields = PrepeareFields(query.ChildEntityFields, childUserReadableFields);
+                        var fields = PrepareFields(query.ChildEntityFields, childUserReadableFields);
                         var projectDoc = BuildProjectDocument(fields.Union(new[] { "_id" }).ToArray());
                         childQueryResult = childCollection.Find(childFilter & finalSecurityFilter).Project(projectDoc);
                     }
@@ -1030,7 +1028,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                     {
                         {"Parent",deserializedparentResult },
                         {"Child",deserializedchildResult },
-                        {"Connection",deserilizedConnection }
+                        {"Connection",deserializedConnection }
                     });
                 }
 
@@ -1062,7 +1060,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             const int skip = 0;
             var skipNumber = Math.Max(skip, (query.PageNumber * query.PageLimit).Value);
 
-            var processedSkipNumer = query.Skip != null ? skipNumber + query.Skip : skipNumber;
+            var processedSkipNumber = query.Skip != null ? skipNumber + query.Skip : skipNumber;
             var totalRecordCount = collection.CountDocuments(connectionFindFilter);
 
             if (query.OnlyCount)
@@ -1089,7 +1087,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
 
            
             var deserializedQueryResult = collection.Find(connectionFindFilter).Sort(sortDef).Limit(query.PageLimit)
-                .Skip(processedSkipNumer).Project(excludedField)
+                .Skip(processedSkipNumber).Project(excludedField)
                 .ToEnumerable().Select(bd => BsonSerializer.Deserialize<JustTheConnection>(bd));
 
             if (!query.ExpandParent && !query.ExpandChild)
@@ -1114,10 +1112,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                 select new
                 {
                     PropertyName = g.Key,
-                    Values = from site in g
+                    Values = from dataFilter in g
                              select new
                              {
-                                 Value = site.Value
+                                 Value = dataFilter.Value
                              }
                 };
 
@@ -1134,22 +1132,22 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             var finalSecurityFilter = Builders<BsonDocument>.Filter.Or(securityFilter) & FilterBuilder.IsMarkedToDeleteFilter;
 
 
-            foreach (var deserilizedConnection in deserializedQueryResult)
+            foreach (var deserializedConnection in deserializedQueryResult)
             {
                 var childCollection = mongodbDataContextProvider.GetTenantDataContext()
-                    .GetCollection(deserilizedConnection.ChildEntityName);
+                    .GetCollection(deserializedConnection.ChildEntityName);
 
                 var parentCollection = mongodbDataContextProvider.GetTenantDataContext()
-                    .GetCollection(deserilizedConnection.ParentEntityName);
+                    .GetCollection(deserializedConnection.ParentEntityName);
 
-                var childUserReadableFields = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(deserilizedConnection.ChildEntityName);
-                var parentUserReadableFields = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(deserilizedConnection.ParentEntityName);
+                var childUserReadableFields = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(deserializedConnection.ChildEntityName);
+                var parentUserReadableFields = await rowLevelSecurityHandler.GetUserReadableFieldsAsync(deserializedConnection.ParentEntityName);
 
                 var childProjection = PrepareProjection(childUserReadableFields);
                 var parentProjection = PrepareProjection(parentUserReadableFields);
 
-                var childFilter = Builders<BsonDocument>.Filter.Eq("_id", deserilizedConnection.ChildEntityID);
-                var parentFilter = Builders<BsonDocument>.Filter.Eq("_id", deserilizedConnection.ParentEntityID);
+                var childFilter = Builders<BsonDocument>.Filter.Eq("_id", deserializedConnection.ChildEntityID);
+                var parentFilter = Builders<BsonDocument>.Filter.Eq("_id", deserializedConnection.ParentEntityID);
                     
 
                 IFindFluent<BsonDocument, BsonDocument> parentQueryResult;
@@ -1161,7 +1159,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                     }
                     else
                     {
-                        var fields = PrepeareFields(query.ParentEntityFields, parentUserReadableFields);
+                        var fields = PrepareFields(query.ParentEntityFields, parentUserReadableFields);
                         var projectDoc = BuildProjectDocument(fields.Union(new[] { "_id" }).ToArray());
                         parentQueryResult = parentCollection.Find(parentFilter & finalSecurityFilter).Project(projectDoc);
                     }
@@ -1181,7 +1179,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                     }
                     else
                     {
-                        var fields = PrepeareFields(query.ChildEntityFields, childUserReadableFields);
+                        var fields = PrepareFields(query.ChildEntityFields, childUserReadableFields);
                         var projectDoc = BuildProjectDocument(fields.Union(new[] { "_id" }).ToArray());
                         childQueryResult = childCollection.Find(childFilter & finalSecurityFilter).Project(projectDoc);
                     }
@@ -1216,7 +1214,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                     {
                         {"Parent",deserializedparentResult },
                         {"Child",deserializedchildResult },
-                        {"Connection",deserilizedConnection }
+                        {"Connection",deserializedConnection }
                     });
                 }
 
@@ -1245,8 +1243,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
             string[] userRoles,
             int? pageSize, int? pageNumber)
         {
-            var awaiter1 = rowLevelSecurityRepository.GetRowLevelSecurityAsync(entityName).GetAwaiter();
-            awaiter1.GetResult();
+            rowLevelSecurityRepository.GetRowLevelSecurityAsync(entityName).GetAwaiter().GetResult();
 
             // A change log entry is returned only if the user's id or one of the user's roles is
             // on its read lists.
@@ -1261,20 +1258,20 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                 .Include("Language").Include("Data")
                 .Include("Command").Include("EntityId").Include("EntityName").Include("ChangeType");
 
-            var results = mongodbDataContextProvider.GetTenantDataContext()
+            var collection = mongodbDataContextProvider.GetTenantDataContext()
                 .GetCollection<BsonDocument>("ChangeLogs");
 
             // Paging applies only when both size and number are given. Otherwise every matching
             // entry is returned.
             if (!(pageSize != null && pageNumber != null))
             {
-                return results.Find(filter).Sort(sortDef).Project(projectDoc).ToEnumerable().Select(bsonDocument => bsonDocument.ToDictionary());
+                return collection.Find(filter).Sort(sortDef).Project(projectDoc).ToEnumerable().Select(bsonDocument => bsonDocument.ToDictionary());
             }
 
             // Page numbers are zero based. For example, page 2 with size 50 skips 100 entries.
             var count = pageNumber * pageSize;
 
-            return results.Find(filter).Sort(sortDef).Project(projectDoc).Skip(count).Limit(pageSize).ToEnumerable().Select(bsonDocument => bsonDocument.ToDictionary());
+            return collection.Find(filter).Sort(sortDef).Project(projectDoc).Skip(count).Limit(pageSize).ToEnumerable().Select(bsonDocument => bsonDocument.ToDictionary());
         }
 
 

@@ -38,7 +38,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.DataContext
                                                 .ToList();
                 // Stamped in memory because lookups filter by tenant, and each document is read
                 // from its tenant's own database.
-                result.ForEach(lr => lr.TenantId = tenant.ItemId);
+                result.ForEach(registration => registration.TenantId = tenant.ItemId);
                 tagValidators.AddRange(result);
             }
         }
