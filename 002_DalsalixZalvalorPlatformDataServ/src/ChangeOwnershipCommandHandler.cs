@@ -49,9 +49,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             var parsedQuery = SqlQueryParser.GetParsedSQLQuery(command.EntityQuery, primaryEntityCache, securityContext);
             // The parsed query also becomes the filter used to select root records. A failure here
             // is reported together with the builder's message.
-            if (!FilterBuilder.TrySQLParsedFilterBuild(primaryEntityCache.GetPrimaryEntityType(parsedQuery.EntityName),parsedQuery, out var row_level_security_error, out FilterDefinition<BsonDocument> filter))
+            if (!FilterBuilder.TrySQLParsedFilterBuild(primaryEntityCache.GetPrimaryEntityType(parsedQuery.EntityName),parsedQuery, out var filterError, out FilterDefinition<BsonDocument> filter))
             {
-                response.SetError("Invalid filter query specified", row_level_security_error);
+                response.SetError("Invalid filter query specified", filterError);
                 return response;
             }
 

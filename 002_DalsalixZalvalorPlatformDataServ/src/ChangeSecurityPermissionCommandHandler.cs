@@ -127,10 +127,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             // command list demands no right.
             if ((command.IdsAllowedToDelete != null) || (command.RolesAllowedToDelete != null) )
             {
-                var entityCurrentsAllowedToDelete = entity.IdsAllowedToDelete ?? new string[0];
+                var entityIdsCurrentlyAllowedToDelete = entity.IdsAllowedToDelete ?? new string[0];
                 var entityRolesCurrentlyAllowedToDelete = entity.RolesAllowedToDelete ?? new string[0];
 
-                if (!(entityCurrentsAllowedToDelete.Contains(currentUserId) ||
+                if (!(entityIdsCurrentlyAllowedToDelete.Contains(currentUserId) ||
                     entityRolesCurrentlyAllowedToDelete.Any(d => currentUserRoles.Any(r => r.Equals(d)))))
                 {
                     return new ValidationResult(new[] { new ValidationFailure("Exception", $"You are not allowed change the current record's RLS on IdsAllowedToDelete, RolesAllowedToDelete. Entity Name:{command.EntityName}, ItemId: {entity.ItemId}") });
@@ -142,11 +142,11 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 (command.IdsAllowedToUpdate != null ) ||
                 (command.RolesAllowedToUpdate != null ))
             {
-                var entityCurrentsAllowedToDelete = entity.IdsAllowedToUpdate ?? new string[0];
-                var entityRolesCurrentlyAllowedToDelete = entity.RolesAllowedToUpdate ?? new string[0];
+                var entityIdsCurrentlyAllowedToUpdate = entity.IdsAllowedToUpdate ?? new string[0];
+                var entityRolesCurrentlyAllowedToUpdate = entity.RolesAllowedToUpdate ?? new string[0];
 
-                if (!(entityCurrentsAllowedToDelete.Contains(currentUserId) ||
-                    entityRolesCurrentlyAllowedToDelete.Any(d => currentUserRoles.Any(r => r.Equals(d)))))
+                if (!(entityIdsCurrentlyAllowedToUpdate.Contains(currentUserId) ||
+                    entityRolesCurrentlyAllowedToUpdate.Any(d => currentUserRoles.Any(r => r.Equals(d)))))
                 {
                     return new ValidationResult(new[] { new ValidationFailure("Exception", "You are not allowed change the current record's RLS on IdsAllowedToRead, RolesAllowedToRead, IdsAllowedToUpdate, RolesAllowedToUpdate") });
                 }

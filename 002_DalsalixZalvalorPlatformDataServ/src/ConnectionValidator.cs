@@ -29,7 +29,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 .Cascade(CascadeMode.StopOnFirstFailure)
                 .NotNull().WithMessage("Child entity name require")
                 .NotEmpty().WithMessage("Child entity name require")
-                .Must(ChildrenEntity).WithMessage("Child entity does not exist");
+                .Must(HaveChildEntity).WithMessage("Child entity does not exist");
 
             RuleFor(e => e.ParentEntityID)
                 .Cascade(CascadeMode.StopOnFirstFailure)
@@ -42,7 +42,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 .NotEmpty().WithMessage("Child entity id require");
         }
 
-        private bool ChildrenEntity(string childEntityName)
+        private bool HaveChildEntity(string childEntityName)
         {
             return commandRepository.EntityRegistered(childEntityName);
         }

@@ -43,24 +43,24 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                                                                                    command.RootEntity.ItemId,
                                                                                    command.Relations).ToArray();
             var securityContext = securityContextProvider.GetSecurityContext();
-            foreach (var etd in entitiesToBeDeleted)
+            foreach (var entityToBeDeleted in entitiesToBeDeleted)
             {
-                if (!validationRepository.IsExistsAndAllowedToDelete(etd.EntityName,
-                                                                     etd.ItemId,
+                if (!validationRepository.IsExistsAndAllowedToDelete(entityToBeDeleted.EntityName,
+                                                                     entityToBeDeleted.ItemId,
                                                                      securityContext.UserId,
                                                                      securityContext.Roles))
                 {
-                    var validationFailure = new ValidationFailure("Entity to Be deleted", $"Entity {etd.EntityName} is not allowed to delete by this request context");
+                    var validationFailure = new ValidationFailure("Entity to Be deleted", $"Entity {entityToBeDeleted.EntityName} is not allowed to delete by this request context");
                     response.Errors.Errors.Add(validationFailure);
                     return response;
                 }
             }
 
-            var disconnectTasks = entitiesToBeDeleted.Where(etd => etd.EntityName.Equals("Connection"))
-                                                     .Select(ctd => disconnectCommandHandler.HandleAsync(new DisconnectCommand { ItemId = ctd.ItemId }));
+            var disconnectTasks = entitiesToBeDeleted.Where(entityToBeDeleted => entityToBeDeleted.EntityName.Equals("Connection"))
+                                                     .Select(connectionToBeDeleted => disconnectCommandHandler.HandleAsync(new DisconnectCommand { ItemId = connectionToBeDeleted.ItemId }));
             await Task.WhenAll(disconnectTasks);
 
-            var entitiesToBeDeletedSansConnections = entitiesToBeDeleted.Where(etd => !etd.EntityName.Equals("Connection"));
+            var entitiesToBeDeletedSansConnections = entitiesToBeDeleted.Where(entityToBeDeleted => !entityToBeDeleted.EntityName.Equals("Connection"));
             List<ChangeLogs> changeLogs = new List<ChangeLogs>();
             foreach (var item in entitiesToBeDeletedSansConnections)
             {

@@ -53,13 +53,13 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 return response;
             }
 
-            var getData = commandRepository.GetByFilter(command.EntityName, entityDefinition, command.Filters, primaryEntityType);
-            if (getData == null)
+            var item = commandRepository.GetByFilter(command.EntityName, entityDefinition, command.Filters, primaryEntityType);
+            if (item == null)
             {
                 response.SetError("Exception", "No item found to delete...");
                 return response;
             }
-            var entity = (EntityBase)getData;
+            var entity = (EntityBase)item;
             var id = entity.ItemId;
 
             var securityContext = securityContextProvider.GetSecurityContext();
@@ -74,7 +74,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                     await genericEventPublisher.PublishAsync(command.EventData.EventType, command.EventData.EventPayload, JsonConvert.SerializeObject(command.Filters));
                 }
 
-                ChangeLogs changeLogObject = ChangeLogs.Deleted(securityContext.TenantId, command.EntityName, id, command, getData, securityContext.UserId, securityContext.Language, entity, "Delete Operation");
+                ChangeLogs changeLogObject = ChangeLogs.Deleted(securityContext.TenantId, command.EntityName, id, command, item, securityContext.UserId, securityContext.Language, entity, "Delete Operation");
 
                 await commandRepository.SaveChangeLogsAsync(new ChangeLogs[] { changeLogObject });
             }

@@ -84,9 +84,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 return response;
             }
 
-            var t = primaryEntityCache.GetPrimaryEntityType(command.EntityName);
+            var entityType = primaryEntityCache.GetPrimaryEntityType(command.EntityName);
 
-            var oldData = validationRepository.GetFullItemById(id.ToString(), command.EntityName, t);
+            var oldData = validationRepository.GetFullItemById(id.ToString(), command.EntityName, entityType);
             // The record is deleted before the activity and the event are published, so a failed
             // delete publishes neither.
             await commandRepository.Delete(command.EntityName, jsonResult.PrimaryEntity);

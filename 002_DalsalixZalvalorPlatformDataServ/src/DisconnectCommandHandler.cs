@@ -54,9 +54,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             if (command.EventData != null)
             {
                 var payload = JsonConvert.SerializeObject(command);
-                {
-                    await genericEventPublisher.PublishAsync(command.EventData.EventType, command.EventData.EventPayload, payload);
-                }
+                await genericEventPublisher.PublishAsync(command.EventData.EventType, command.EventData.EventPayload, payload);
             }
 
             return response;

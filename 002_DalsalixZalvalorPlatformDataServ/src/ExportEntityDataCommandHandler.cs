@@ -75,10 +75,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 commandResponse.SetError("Export", ex.Message);
             }
 
-            await NotifyToClinetAsync(command.FileId, commandResponse.StatusCode.Equals(0), commandResponse.ErrorMessages.FirstOrDefault());
+            await NotifyClientAsync(command.FileId, commandResponse.StatusCode.Equals(0), commandResponse.ErrorMessages.FirstOrDefault());
             return commandResponse;
         }
-        private Task NotifyToClinetAsync(string fileId, bool success, string errorMessage)
+        private Task NotifyClientAsync(string fileId, bool success, string errorMessage)
         {
             var receivers = new[]
             {

@@ -64,7 +64,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
         /// The parent name and id arrays are passed together, so they are expected to line up by
         /// position.
         /// </summary>
-        Task DeleteConnectionsForEntitiesWithDenormalizedViewDocumentAsync(string[] entityNames, string[] entityIds, string childEntityName, string cliendEntityId);
+        Task DeleteConnectionsForEntitiesWithDenormalizedViewDocumentAsync(string[] entityNames, string[] entityIds, string childEntityName, string childEntityId);
         Task<DenormalizedViewBase> GetDenormalizedViewByConnectionId(string connectionId, string denormalizedViewCollectionName);
         /// <summary>
         /// Marks the records matching the filter for deletion and returns a DateTime for that mark.

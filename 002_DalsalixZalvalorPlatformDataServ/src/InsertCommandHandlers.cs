@@ -56,7 +56,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             var rolesIntersection = GetInterprettedRoles(primaryEntityRowLevelSecurity.RolesAllowedToWrite);
             var securityContext = securityContextProvider.GetSecurityContext();
 
-            if (!rolesIntersection.Any(ratw => securityContext.Roles.Any(r => r.Equals(ratw))))
+            if (!rolesIntersection.Any(role => securityContext.Roles.Any(r => r.Equals(role))))
             {
                 response.SetError("WritePrivilege", $"You are not allowed write in entity: {command.EntityName}");
                 return response;
@@ -133,7 +133,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 return new string[0];
 
             var specialRoles = new[] { "owner" };
-            return rolesInSettings.Except(specialRoles).SelectMany(ratw => roleInterpretor.InterprateRoles(ratw)).ToArray();
+            return rolesInSettings.Except(specialRoles).SelectMany(role => roleInterpretor.InterprateRoles(role)).ToArray();
         }
 
         public DmlCommandResponse Handle(InsertCommand command)

@@ -82,10 +82,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             }
 
             var itemIdProperty = jsonParseResult.BaseEntity.GetType().GetProperty(nameof(EntityBase.ItemId));
-            var Id = itemIdProperty.GetValue(jsonParseResult.BaseEntity, null);
+            var id = itemIdProperty.GetValue(jsonParseResult.BaseEntity, null);
 
             var type = primaryEntityCache.GetPrimaryEntityType(command.EntityName);
-            var oldData = (EntityBase)validationRepository.GetFullItemById(Id.ToString(), command.EntityName, type);
+            var oldData = (EntityBase)validationRepository.GetFullItemById(id.ToString(), command.EntityName, type);
             if (oldData == null)
             {
                 response.SetError("ItemId", "Item doesn't exist or you don't have enough permission");
@@ -117,7 +117,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 acceptableUpdates.Add(nameof(EntityBase.LastUpdatedBy), securityContext.UserId);
                 
                 AddMirrorUpdates(command.EntityName, acceptableUpdates);
-                await commandRepository.Update(command.EntityName, Id.ToString(), acceptableUpdates);
+                await commandRepository.Update(command.EntityName, id.ToString(), acceptableUpdates);
 
                 if (tenants.GetTenantByID(securityContext.TenantId).ActivityPublishingEnabled)
                 {
@@ -140,7 +140,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                     await genericEventPublisher.PublishAsync(command.EventData.EventType, command.EventData.EventPayload, command.JsonString);
                 }
 
-                var lastItem = (EntityBase)validationRepository.GetFullItemById(Id.ToString(), command.EntityName, type);
+                var lastItem = (EntityBase)validationRepository.GetFullItemById(id.ToString(), command.EntityName, type);
                 var dataChangeEvent = new EntityUpdated();
                 dataChangeEvent.AfterUpdate = acceptableUpdates;
                 dataChangeEvent.SourceEntityId = oldData.ItemId;
@@ -151,9 +151,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                     dataChangeEvent,
                     securityContext);
 
-                var chageLog = ChangeLogs.Updated(securityContext.TenantId, command.EntityName, Id.ToString(), command, lastItem, securityContext.UserId, securityContext.Language, lastItem, "Update Operation");
+                var changeLog = ChangeLogs.Updated(securityContext.TenantId, command.EntityName, id.ToString(), command, lastItem, securityContext.UserId, securityContext.Language, lastItem, "Update Operation");
 
-                await commandRepository.SaveChangeLogsAsync(new ChangeLogs[] { chageLog });
+                await commandRepository.SaveChangeLogsAsync(new ChangeLogs[] { changeLog });
 
                 var entityBase = (EntityBase)jsonParseResult.PrimaryEntity;
                 response.LastUpdateDate = entityBase.LastUpdateDate;

@@ -86,10 +86,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                 return new CommandResponse(validationResult);
 
             var securityContext = securityContextProvider.GetSecurityContext();
-            var rowlvlSecurity = await CreateRowLevelSecurity(command.EntityName, securityContext);
+            var rowLevelSecurity = await CreateRowLevelSecurity(command.EntityName, securityContext);
 
             var preparedEntities = PrepareEntities(
-                command.EntityName, primaryEntityType, rowlvlSecurity, commandEntities, existingEntities
+                command.EntityName, primaryEntityType, rowLevelSecurity, commandEntities, existingEntities
                 );
             await commandRepository.UpsertAsync(command.EntityName, preparedEntities);
             
