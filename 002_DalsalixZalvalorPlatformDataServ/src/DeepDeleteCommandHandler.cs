@@ -65,7 +65,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             foreach (var item in entitiesToBeDeletedSansConnections)
             {
                 var entity = commandRepository.GetEntity(item.EntityName, item.ItemId);
-                ChangeLogs changeLogObject = ChangeLogs.Deleted(securityContext.TenantId, item.EntityName, item.ItemId, command, entity, securityContext.UserId, securityContext.Language, (EntityBase)entity, "Delete Operation");
+                ChangeLogs changeLogObject = ChangeLogs.Deleted(securityContext.TenantId, item.EntityName, item.ItemId, command, entity, securityContext.UserId, securityContext.Language, (EntityBase)entity, PlatformDataServiceConstants.DELETE_FLAG);
                 changeLogs.Add(changeLogObject);
             }
 

@@ -74,7 +74,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                     await genericEventPublisher.PublishAsync(command.EventData.EventType, command.EventData.EventPayload, JsonConvert.SerializeObject(command.Filters));
                 }
 
-                ChangeLogs changeLogObject = ChangeLogs.Deleted(securityContext.TenantId, command.EntityName, id, command, item, securityContext.UserId, securityContext.Language, entity, "Delete Operation");
+                ChangeLogs changeLogObject = ChangeLogs.Deleted(securityContext.TenantId, command.EntityName, id, command, item, securityContext.UserId, securityContext.Language, entity, PlatformDataServiceConstants.DELETE_FLAG);
 
                 await commandRepository.SaveChangeLogsAsync(new ChangeLogs[] { changeLogObject });
             }

@@ -109,7 +109,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             {
                 await genericEventPublisher.PublishAsync(command.EventData.EventType, command.EventData.EventPayload, command.JsonString);
             }
-            ChangeLogs changeLogObject = ChangeLogs.Deleted(securityContext.TenantId, command.EntityName, id.ToString(), command, oldData, securityContext.UserId, securityContext.Language, (EntityBase)oldData, "Delete Operation");
+            ChangeLogs changeLogObject = ChangeLogs.Deleted(securityContext.TenantId, command.EntityName, id.ToString(), command, oldData, securityContext.UserId, securityContext.Language, (EntityBase)oldData, PlatformDataServiceConstants.DELETE_FLAG);
 
             await commandRepository.SaveChangeLogsAsync(new ChangeLogs[] { changeLogObject });
 

@@ -109,7 +109,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                     securityContext.UserId, 
                     securityContext.Language, 
                     (EntityBase)jsonParseResult.PrimaryEntity,
-                    detailedVersion: "Insert Operation");
+                    detailedVersion: PlatformDataServiceConstants.INSERT_FLAG);
 
                 await commandRepository.SaveChangeLogsAsync(new[] { changeLog });
 

@@ -77,7 +77,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                     IdsAllowedToRead = new []{securityContext.UserId},
                     RolesAllowedToRead = new[]{"anonymous"}
                 },
-                detailedVersion: "Insert Operation");
+                detailedVersion: PlatformDataServiceConstants.INSERT_FLAG);
 
             await commandRepository.SaveChangeLogsAsync(new[] { changeLog });
 

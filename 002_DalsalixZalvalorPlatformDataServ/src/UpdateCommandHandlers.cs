@@ -151,7 +151,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
                     dataChangeEvent,
                     securityContext);
 
-                var changeLog = ChangeLogs.Updated(securityContext.TenantId, command.EntityName, id.ToString(), command, lastItem, securityContext.UserId, securityContext.Language, lastItem, "Update Operation");
+                var changeLog = ChangeLogs.Updated(securityContext.TenantId, command.EntityName, id.ToString(), command, lastItem, securityContext.UserId, securityContext.Language, lastItem, PlatformDataServiceConstants.UPDATE_FLAG);
 
                 await commandRepository.SaveChangeLogsAsync(new ChangeLogs[] { changeLog });
 

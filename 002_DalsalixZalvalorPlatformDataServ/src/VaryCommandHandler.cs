@@ -116,7 +116,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.CommandHandlers
             }
             await commandRepository.Vary(command.EntityName, command.ItemId, command.Field, command.Operation, command.Value);
             var newEntityItem = validationRepository.GetFullItemById(command.ItemId, command.EntityName, primaryEntityType);
-            var log = ChangeLogs.Updated(securityContext.TenantId, command.EntityName, command.ItemId, command, newEntityItem, securityContext.UserId, securityContext.Language, (EntityBase)newEntityItem, "Vary Operation");
+            var log = ChangeLogs.Updated(securityContext.TenantId, command.EntityName, command.ItemId, command, newEntityItem, securityContext.UserId, securityContext.Language, (EntityBase)newEntityItem, PlatformDataServiceConstants.VARYFLAG);
             await commandRepository.SaveChangeLogsAsync(new[] { log });
             return response;
         }
