@@ -18,14 +18,14 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
         /// The parameter named Include is capitalised like the property, so the initializer's
         /// "Include = Include" assigns the parameter to the property.
         /// </summary>
-        public static DataItem Create(string itemId, string dataItemName, string dataType, bool Include,
+        public static DataItem Create(string itemId, string dataItemName, string dataType, bool include,
             string tenantId)
         {
             var dataItem = new DataItem
             {
                 DataItemName = dataItemName,
                 DataType = dataType,
-                Include = Include,
+                Include = include,
                 ItemId = itemId,
                 TenantId = tenantId
             };

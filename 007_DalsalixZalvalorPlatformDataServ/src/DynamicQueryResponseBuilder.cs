@@ -16,10 +16,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
             // as a JSON array or JArray.Parse throws.
             var jsonObject = new JObject
             {
-                ["StatusCode"] = (JToken)0,
+                ["StatusCode"] = 0,
                 ["ErrorMessages"] = JToken.FromObject(new string[] { }),
-                ["TotalRecordCount"] = (JToken)totalRecordCount,
-                ["Results"] = (JToken)JArray.Parse(resultJson)
+                ["TotalRecordCount"] = totalRecordCount,
+                ["Results"] = JArray.Parse(resultJson)
             };
 
             return jsonObject.ToString();

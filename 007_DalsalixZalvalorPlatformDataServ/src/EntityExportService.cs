@@ -25,14 +25,14 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
             this.storageService = storageService;
         }
 
-        public async Task ExportAsync(IEnumerable<BsonDocument> exportebleEntities, List<string> listOfColumns,
+        public async Task ExportAsync(IEnumerable<BsonDocument> exportableEntities, List<string> listOfColumns,
             IEnumerable<ColumnTemplate> columnTemplates, int timezoneOffset, string dataSeparator, string newLineSeparator, string fileId, string fileName)
         {
             var templates = listOfColumns.Select(column => columnTemplates?.FirstOrDefault(t => t.ColumnName == column)).ToArray();
             var text = new StringBuilder();
             text.Append(string.Join(dataSeparator, listOfColumns.Select((column, i) => string.IsNullOrEmpty(templates[i]?.AlliesName) ? column : templates[i].AlliesName)));
             text.Append(newLineSeparator);
-            foreach (var document in exportebleEntities)
+            foreach (var document in exportableEntities)
             {
                 text.Append(string.Join(dataSeparator, listOfColumns.Select((column, i) => Cell(document, column, templates[i], timezoneOffset))));
                 text.Append(newLineSeparator);

@@ -135,7 +135,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
             var parts = new List<FilterDefinition<BsonDocument>>();
             if (conditions.Any())
             {
-                var tokens = Tokenize(query.Shuffler);
+                var tokens = Tokenize(query.WhereSkeleton);
                 var skeleton = new SkeletonParser(tokens, conditions);
                 var where = tokens.Any() ? skeleton.Or() : Filter.And(conditions);
                 if (where == null || (tokens.Any() && (skeleton.Position != tokens.Count || !skeleton.AllConditionsTaken)))
@@ -289,9 +289,9 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
         /// <summary>
         /// The skeleton's brackets, joiners (in lower case) and property names, in order.
         /// </summary>
-        private static List<string> Tokenize(string shuffler)
+        private static List<string> Tokenize(string whereSkeleton)
         {
-            return Regex.Split(shuffler, @"(__and|__or|\(|\))", RegexOptions.IgnoreCase)
+            return Regex.Split(whereSkeleton, @"(__and|__or|\(|\))", RegexOptions.IgnoreCase)
                 .Where(token => token.Length > 0)
                 .Select(token => token.Equals("__and", StringComparison.OrdinalIgnoreCase) || token.Equals("__or", StringComparison.OrdinalIgnoreCase) ? token.ToLower() : token)
                 .ToList();

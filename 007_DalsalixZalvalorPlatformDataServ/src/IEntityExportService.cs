@@ -11,7 +11,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
         /// Exports the documents as text, using the given column list, templates, separators and
         /// timezone offset.
         /// </summary>
-        Task ExportAsync(IEnumerable<BsonDocument> exportebleEntities, List<string> listOfColumns,
+        Task ExportAsync(IEnumerable<BsonDocument> exportableEntities, List<string> listOfColumns,
            IEnumerable<ColumnTemplate> columnTemplates, int timezoneOffset, string dataSeparator, string newLineSeparator, string fileId, string fileName);
     }
 }

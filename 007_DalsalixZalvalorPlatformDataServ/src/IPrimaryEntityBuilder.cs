@@ -11,7 +11,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
         /// The forInsert flag defaults to false, so callers that omit it get the non-insert parse.
         /// </summary>
         JsonParseResult ParseJsonToPrimaryEntity(string primaryEntityName, string jsonString, string user, string tenantId, bool forInsert = false);
-        List<JsonParseResult> ParseJsonToPrimaryEntityList(string primaryEntityName, string jsonString, string userId, string tenantId, bool b);
+        List<JsonParseResult> ParseJsonToPrimaryEntityList(string primaryEntityName, string jsonString, string userId, string tenantId, bool forInsert);
         JsonParseResult ParseJsonToPrimaryEntityForFilterUpdate(string entityName, string jsonString, string user, string tenantId);
     }
 

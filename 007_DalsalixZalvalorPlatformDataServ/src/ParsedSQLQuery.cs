@@ -29,6 +29,6 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
         /// The where clause's boolean skeleton, such as (Age__orAge)__andName: one property name per
         /// condition, joined by __and / __or and grouped by brackets.
         /// </summary>
-        public string Shuffler { get; set; } = string.Empty;
+        public string WhereSkeleton { get; set; } = string.Empty;
     }
 }

@@ -102,12 +102,12 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
                     // Except uses ordinal comparison, so key case must match the property names.
                     // For {"ItemId":"a","Foo":1}, Found is ["Foo"], and Expected lists every data
                     // item not supplied.
-                    var propertyInEntity = result.Changes.Keys.Except(entityDefination.DataItems.Select(di => { return di.DataItemName; }));
+                    var unknownProperties = result.Changes.Keys.Except(entityDefination.DataItems.Select(di => { return di.DataItemName; }));
                     var expectedProperties = entityDefination.DataItems.Select(di => { return di.DataItemName; }).Except(result.Changes.Keys);
 
                     if (result.Changes.Keys.Except(entityDefination.DataItems.Select(di => { return di.DataItemName; })).Any())
                     {
-                        var message = "Found = " + JsonConvert.SerializeObject(propertyInEntity.ToList())
+                        var message = "Found = " + JsonConvert.SerializeObject(unknownProperties.ToList())
                             + ",Expected any of these properties = " +
                             JsonConvert.SerializeObject(expectedProperties.ToList());
                         result.ErrorMessages.Add("Supplied josn string contains one or more properties which is not defined by the primary entity." + message);
@@ -163,12 +163,12 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
 
                 result.Changes = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
 
-                var propertyInEntity = result.Changes.Keys.Except(entityDefination.DataItems.Select(di => { return di.DataItemName; }));
+                var unknownProperties = result.Changes.Keys.Except(entityDefination.DataItems.Select(di => { return di.DataItemName; }));
                 var expectedProperties = entityDefination.DataItems.Select(di => { return di.DataItemName; }).Except(result.Changes.Keys);
 
                 if (result.Changes.Keys.Except(entityDefination.DataItems.Select(di => { return di.DataItemName; })).Any())
                 {
-                    var message = "Found = " + JsonConvert.SerializeObject(propertyInEntity.ToList())
+                    var message = "Found = " + JsonConvert.SerializeObject(unknownProperties.ToList())
                         + ",Expected any of these properties = " +
                         JsonConvert.SerializeObject(expectedProperties.ToList());
                     result.ErrorMessages.Add("Supplied josn string contains one or more properties which is not defined by the primary entity." + message);

@@ -67,7 +67,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
                 return new string[0];
             }
 
-            return rolesInSettings.SelectMany(rolesAllowedToRead => roleInterpretor.InterprateRoles(rolesAllowedToRead)).ToArray();
+            return rolesInSettings.SelectMany(role => roleInterpretor.InterprateRoles(role)).ToArray();
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
                 return new string[0];
             }
 
-            return idsInSettings.SelectMany(rolesAllowedToRead => roleInterpretor.InterprateIds(rolesAllowedToRead)).ToArray();
+            return idsInSettings.SelectMany(id => roleInterpretor.InterprateIds(id)).ToArray();
         }
     }
 }

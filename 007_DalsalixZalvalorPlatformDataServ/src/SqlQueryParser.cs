@@ -57,10 +57,10 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
             {
                 Parse(parsedSQLQuery, () =>
                 {
-                    var shuffler = string.Empty;
+                    var whereSkeleton = string.Empty;
                     var entityType = parsedSQLQuery.EntityName == null ? null : primaryEntityCache.GetPrimaryEntityType(parsedSQLQuery.EntityName);
-                    parsedSQLQuery.DataFilters = ParseDataFilters(where, ref shuffler, entityType);
-                    parsedSQLQuery.Shuffler = shuffler;
+                    parsedSQLQuery.DataFilters = ParseDataFilters(where, ref whereSkeleton, entityType);
+                    parsedSQLQuery.WhereSkeleton = whereSkeleton;
                     // "~" and "^" stand for the brackets a value can't hold.
                     foreach (var value in parsedSQLQuery.DataFilters.SelectMany(f => f.Values))
                     {
@@ -155,21 +155,21 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
 
         /// <summary>
         /// Parses the where part into filters and writes the leftover boolean skeleton into
-        /// shuffler; a "*" or "&lt;&gt;" anywhere means no filters and an empty shuffler.
+        /// whereSkeleton; a "*" or "&lt;&gt;" anywhere means no filters and an empty whereSkeleton.
         /// </summary>
-        private static ParsedSQLFilter[] ParseDataFilters(string s, ref string shuffler, Type entity = null)
+        private static ParsedSQLFilter[] ParseDataFilters(string s, ref string whereSkeleton, Type entityType = null)
         {
-            s = OperatorRefactor(s);
+            s = NormalizeOperators(s);
             if (s.IndexOf("*", StringComparison.Ordinal) != -1 || s.IndexOf("<>", StringComparison.Ordinal) != -1)
             {
-                shuffler = string.Empty;
+                whereSkeleton = string.Empty;
                 return new ParsedSQLFilter[0];
             }
 
             var parsedSQLFilters = new List<ParsedSQLFilter>();
             var parts = s.Split(ZalvalorSqlRules.DatafilterParsingTokens, StringSplitOptions.RemoveEmptyEntries);
             var oldAndNewProperty = new Dictionary<string, string>();
-            var dictionaryPropertiesOperatorsInShuffler = new SortedDictionary<string, string>();
+            var dictionaryPropertiesOperatorsInWhereSkeleton = new SortedDictionary<string, string>();
             // Split parts come in pairs of property then operator-and-values, so an odd count
             // makes parts[i+1] go out of range.
             for (var i = 0; i < parts.Length; i += 2)
@@ -177,11 +177,11 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
                 var sideTokens = parts[i+1].Trim().Split(ZalvalorSqlRules.DatafilterValueParsingTokens, StringSplitOptions.RemoveEmptyEntries).Select(t=>t.Trim()).ToArray();
                 // Only the first token before the property tokens is kept, and spaces are removed
                 // so "First Name" matches "FirstName".
-                var propertyExpComp = parts[i].Trim().Split(ZalvalorSqlRules.DatafilterPropertyParsingTokensStrings, StringSplitOptions.RemoveEmptyEntries)[0];
-                propertyExpComp = propertyExpComp.Replace(" ", string.Empty);
+                var propertyName = parts[i].Trim().Split(ZalvalorSqlRules.DatafilterPropertyParsingTokensStrings, StringSplitOptions.RemoveEmptyEntries)[0];
+                propertyName = propertyName.Replace(" ", string.Empty);
                 var filter = new ParsedSQLFilter
                 {
-                    PropertyName = propertyExpComp,
+                    PropertyName = propertyName,
                     Values = ParseValues(sideTokens),
                     Operator = SelectOperator(sideTokens[0])
                 };
@@ -191,18 +191,18 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
                     var newKey = filter.PropertyName;
                     // SortedDictionary.Add throws on a duplicate key, so the same property
                     // appearing twice with __reg fails the parse.
-                    dictionaryPropertiesOperatorsInShuffler.Add(filter.PropertyName, newKey);
+                    dictionaryPropertiesOperatorsInWhereSkeleton.Add(filter.PropertyName, newKey);
                     filter.PropertyName = newKey;
                 }
 
                 parsedSQLFilters.Add(filter);
             }
 
-            // The skeleton is built from the refactored string, so operator names there already
+            // The skeleton is built from the normalized string, so operator names there already
             // match those in ZalvalorSqlRules.OpertorsList.
-            shuffler = BuildShuffler(s, oldAndNewProperty);
-            shuffler = shuffler.Replace(" ", String.Empty);
-            shuffler = dictionaryPropertiesOperatorsInShuffler.Aggregate(shuffler,
+            whereSkeleton = BuildWhereSkeleton(s, oldAndNewProperty);
+            whereSkeleton = whereSkeleton.Replace(" ", String.Empty);
+            whereSkeleton = dictionaryPropertiesOperatorsInWhereSkeleton.Aggregate(whereSkeleton,
                 (current, oldProp) => current.Replace(oldProp.Key, oldProp.Value));
             return parsedSQLFilters.ToArray();
         }
@@ -211,7 +211,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
         /// Deletes every "operator(...)" call up to its first closing bracket, then strips "=",
         /// "&lt;" and "&gt;" to leave the joining expression.
         /// </summary>
-        private static string BuildShuffler(string s, Dictionary<string, string> dic)
+        private static string BuildWhereSkeleton(string s, Dictionary<string, string> oldAndNewProperty)
         {
             foreach (var ops in ZalvalorSqlRules.OpertorsList)
             {
@@ -293,17 +293,17 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
                     if (sideTokens[i].StartsWith("'"))
                     {
                         var collectedObjects = new System.Text.StringBuilder();
-                        var collcetedObjectComplete = false;
+                        var collectedObjectComplete = false;
                         for (; i < sideTokens.Length; i++)
                         {
                             collectedObjects.AppendFormat("{0}, ", sideTokens[i].Trim('\''));
-                            collcetedObjectComplete = sideTokens[i].EndsWith("'");
-                            if (collcetedObjectComplete) break;
+                            collectedObjectComplete = sideTokens[i].EndsWith("'");
+                            if (collectedObjectComplete) break;
                         }
 
                         // Running out of tokens before the closing quote rejects the query instead
                         // of keeping a partial value.
-                        if (!collcetedObjectComplete)
+                        if (!collectedObjectComplete)
                         {
                             throw new Exception("Quoted value did not ended properly");
                         }
@@ -346,12 +346,12 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
         /// Operator words become their symbols first, then the symbol forms become the extended
         /// operator words; both arrays are indexed by position, so the two lists must line up.
         /// </summary>
-        private static string OperatorRefactor(string command)
+        private static string NormalizeOperators(string command)
         {
             var operators = ZalvalorSqlRules.Operators;
-            var operatorsToRefactor = ZalvalorSqlRules.OperatorsExt;
+            var operatorsExt = ZalvalorSqlRules.OperatorsExt;
             var operatorSymbols = ZalvalorSqlRules.OperatorSymbols;
-            var operatorSymbolsToRefactor = ZalvalorSqlRules.OperatorSymbolExts;
+            var operatorSymbolExts = ZalvalorSqlRules.OperatorSymbolExts;
             for (var i = 0; i < operators.Length; i++)
             {
                 command = command.Replace(operators[i], operatorSymbols[i]);
@@ -359,7 +359,7 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
 
             for (var i = 0; i < operators.Length; i++)
             {
-                command = command.Replace(operatorSymbolsToRefactor[i], operatorsToRefactor[i]);
+                command = command.Replace(operatorSymbolExts[i], operatorsExt[i]);
             }
 
             return command;

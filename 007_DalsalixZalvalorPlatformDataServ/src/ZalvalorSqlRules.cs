@@ -27,13 +27,13 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
         public static readonly string[] DatafilterPropertyParsingTokensStrings = { "__and", "__or", "(", " " };
 
         /// <summary>
-        /// Every operator that takes values in brackets; BuildShuffler cuts each "operator(...)"
+        /// Every operator that takes values in brackets; BuildWhereSkeleton cuts each "operator(...)"
         /// out of the where clause.
         /// </summary>
         public static readonly string[] OpertorsList = { "__eql", "__gte", "__gt", "__lte", "__lt", "__ne", "__inc", "__in", "__nin", "__reg", "__and", "__or" };
 
         /// <summary>
-        /// OperatorRefactor first turns these into OperatorSymbols: the spaces around "=" go, and
+        /// NormalizeOperators first turns these into OperatorSymbols: the spaces around "=" go, and
         /// __and / __or become one symbol each ...
         /// </summary>
         public static readonly string[] Operators = { "= ", " =", "__and", "__or" };
