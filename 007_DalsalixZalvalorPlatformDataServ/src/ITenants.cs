@@ -17,24 +17,4 @@ namespace Dalsalix.Zalvalor.PlatformDataService.Infrastructure
         string GetTenantDatabaseConnectionString(string tenantId);
         IEnumerable<Tenant> GetAllRegisteredTenants();
     }
-
-    /// <summary>
-    /// Filter operators for queries; adding or reordering members changes the numeric values of
-    /// those after it.
-    /// </summary>
-    public enum Operators
-    {
-        Eql,
-        Gt,
-        Gte,
-        Lt,
-        Lte,
-        And,
-        Or,
-        Ne,
-        Inc,
-        In,
-        Nin,
-        Regex
-    }
 }
